@@ -1,0 +1,13 @@
+namespace LastLie.Data
+{
+    public enum SabotageType : byte
+    {
+        /// <summary>
+        /// Implicit values from 0; appending keeps existing ones unchanged.
+        /// </summary>
+        Lights,
+        DoorLock,
+        FakeTask,
+        Blackout
+    }
+}
