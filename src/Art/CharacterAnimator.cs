@@ -65,9 +65,9 @@ namespace LastLie.Art
             _wInteract = Mathf.MoveTowards(_wInteract, Interacting && amp < 0.3f ? 1 : 0, dt * 5);
             // A newly set pose restarts its fade from zero so it eases in instead of inheriting
             // the previous pose's weight.
-            if (Pose != _lastPose && Pose != CharacterPose.None) _wPose = 0;
+            if (Pose != _lastPose && Pose != CharacterPose.Normal) _wPose = 0;
             _lastPose = Pose;
-            _wPose = Mathf.MoveTowards(_wPose, Pose != CharacterPose.None ? 1 : 0, dt * ease);
+            _wPose = Mathf.MoveTowards(_wPose, Pose != CharacterPose.Normal ? 1 : 0, dt * ease);
             bool emoting = _emote != Emote.None && Time.time < _emoteEnd;
             _wEmote = Mathf.MoveTowards(_wEmote, emoting ? 1 : 0, dt * 6);
             // The emote is cleared only after its weight has fully faded, so the outro still has a
@@ -120,7 +120,7 @@ namespace LastLie.Art
                 Pose3 o = p;
                 // While fading out to None, the last pose keeps driving the overlay so Victory
                 // does not switch to the slump shape mid-fade.
-                if (Pose == CharacterPose.Victory || (_lastPose == CharacterPose.Victory && Pose == CharacterPose.None))
+                if (Pose == CharacterPose.Victory || (_lastPose == CharacterPose.Victory && Pose == CharacterPose.Normal))
                 {
                     float hop = Mathf.Abs(Mathf.Sin(t * 5f));        // gentle light hop, not an explosive jump
                     o.hipsY = hop * 0.22f;

@@ -101,6 +101,8 @@ namespace LastLie.Audio
             _clips[Sfx.Whoosh] = ProceduralAudio.Build("whoosh", new ProceduralAudio.Note(0, 0, 0.7f, ProceduralAudio.Wave.Noise, 0.25f), new ProceduralAudio.Note(500, 0, 0.7f, ProceduralAudio.Wave.Sine, 0.15f, 120));
             _clips[Sfx.Reveal] = ProceduralAudio.Build("reveal", new ProceduralAudio.Note(80, 0, 0.5f, ProceduralAudio.Wave.Sine, 0.6f, 50), new ProceduralAudio.Note(0, 0, 0.12f, ProceduralAudio.Wave.Noise, 0.3f), new ProceduralAudio.Note(160, 0.05f, 0.4f, ProceduralAudio.Wave.Triangle, 0.3f, 100));
             _clips[Sfx.Package] = ProceduralAudio.Build("package", new ProceduralAudio.Note(784, 0, 0.1f, ProceduralAudio.Wave.Sine, 0.5f), new ProceduralAudio.Note(1175, 0.08f, 0.10f, ProceduralAudio.Wave.Sine, 0.5f), new ProceduralAudio.Note(1568, 0.16f, 0.20f, ProceduralAudio.Wave.Sine, 0.5f));
+            _clips[Sfx.Bad] = ProceduralAudio.Build("bad", new ProceduralAudio.Note(330, 0, 0.25f, ProceduralAudio.Wave.Saw, 0.3f, 165), new ProceduralAudio.Note(165, 0.2f, 0.5f, ProceduralAudio.Wave.Triangle, 0.4f, 110));
+            _clips[Sfx.Me] = ProceduralAudio.Build("me", new ProceduralAudio.Note(440, 0, 0.15f, ProceduralAudio.Wave.Sine, 0.3f), new ProceduralAudio.Note(440, 0.18f, 0.25f, ProceduralAudio.Wave.Sine, 0.25f));
         }
 
         private void ApplyVolumes()

@@ -30,6 +30,8 @@ namespace LastLie.Audio
         Package,
         Step,
         Whoosh,
-        Reveal
+        Reveal,
+        Bad,
+        Me
     }
 }

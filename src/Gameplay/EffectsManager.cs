@@ -214,7 +214,7 @@ namespace LastLie.Gameplay
 
         void OnSabotage(SabotageType type)
         {
-            AudioManager.Play(type == SabotageType.Blackout ? Sfx.Blackout : Sfx.LightsOut);
+            AudioManager.Play(type == SabotageType.Blackout ? Sfx.Alarm : Sfx.Sabotage);
             CameraFollow.Instance?.Shake(0.25f);
         }
 

@@ -163,7 +163,7 @@ namespace LastLie.Gameplay
             // The same install connecting twice (two tabs, or the dev ParrelSync clone):
             // only the first instance owns the key; a second one is treated as a fresh player.
             if (rec != null && rec.Connected) { key = $"{key}#{clientId}"; rec = Registry.ByKey(key); }
-            var lobby = Match.Current == GamePhase.Lobby;
+            var lobby = Match.Current == MatchPhase.Lobby;
             bool reconnect = rec != null && !rec.Connected;
 
             // A reconnect keeps the stored role, participant flag, name, colour and meetings; only
@@ -222,7 +222,7 @@ namespace LastLie.Gameplay
             rec.DisconnectedAt = NetClock.Now;
 
             // Lobby joiners who leave free their seat; in-game they keep one for the grace period.
-            if (Match.Current == GamePhase.Lobby || !rec.Participant) Registry.Remove(rec);
+            if (Match.Current == MatchPhase.Lobby || !rec.Participant) Registry.Remove(rec);
 
             QaLog.Info("LEAVE", $"{rec.Name} disconnected during {Match.Current}. Connected={Registry.CountConnected()}");
             SyncRoster();
@@ -377,7 +377,7 @@ namespace LastLie.Gameplay
         {
             var rec = Registry.ByClient(rpcParams.Receive.SenderClientId);
             // Lobby-only: ready, colour and name requests are ignored once the match has started.
-            if (rec == null || Match.Current != GamePhase.Lobby) return;
+            if (rec == null || Match.Current != MatchPhase.Lobby) return;
             rec.Ready = ready;
             SyncRoster();
         }
@@ -386,7 +386,7 @@ namespace LastLie.Gameplay
         void CycleColorRpc(RpcParams rpcParams = default)
         {
             var rec = Registry.ByClient(rpcParams.Receive.SenderClientId);
-            if (rec == null || Match.Current != GamePhase.Lobby) return;
+            if (rec == null || Match.Current != MatchPhase.Lobby) return;
             // Tries each other palette slot once, in order after the current one. If all are
             // taken, the colour stays the same. For example, with 8 colours and current 6, the
             // order is 7, 0, 1, …, 5.
@@ -404,7 +404,7 @@ namespace LastLie.Gameplay
         void RenameRpc(FixedString32Bytes name, RpcParams rpcParams = default)
         {
             var rec = Registry.ByClient(rpcParams.Receive.SenderClientId);
-            if (rec == null || Match.Current != GamePhase.Lobby) return;
+            if (rec == null || Match.Current != MatchPhase.Lobby) return;
             // The requesting player is excluded from the name check, so re-sending your own
             // current name keeps it without a suffix.
             rec.Name = UniqueName(name.ToString(), rec);

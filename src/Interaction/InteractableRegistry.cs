@@ -10,19 +10,6 @@ namespace LastLie.Interaction
     /// and the resolver picks the nearest available one within reach for the
     /// interaction button.
     /// </summary>
-    public interface IInteractable
-    {
-        Vector3 Position { get; }
-        /// <summary>May the local player use this right now?</summary>
-        bool IsAvailable { get; }
-        string Prompt { get; }
-        /// <summary>Seconds the button must be held to use it.</summary>
-        float HoldSeconds { get; }
-        void OnBegin();
-        void OnComplete();
-        void OnCancel();
-    }
-
     public static class InteractableRegistry
     {
         static readonly List<IInteractable> _all = new List<IInteractable>();

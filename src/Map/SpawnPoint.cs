@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace LastLie.Map
 {
-    public enum SpawnKind { Player, Package }
-
     /// <summary>
     /// A marked place in the arena. Players spawn at the Player-kind spots in
     /// order; the Mystery Package can appear at any Package-kind spot.

@@ -11,14 +11,13 @@ using LastLie.Map;
 using LastLie.Utilities;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
+using Unity.Services.Authentication;
+using Unity.Services.Multiplayer;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace LastLie.Networking
 {
-    public enum ConnectionMode { Direct, Relay }
-    public enum ConnectionState { Offline, Hosting, Connecting, Connected }
-
     /// <summary>
     /// Singleton bridge between the menus and Netcode, plus the connection
     /// handshake (approval / version check) and friendly disconnect reasons.

@@ -27,11 +27,11 @@ namespace LastLie.UI
 				TextAlignmentOptions.MidlineLeft, FontStyles.Bold), minH: 20f);
 
 			w._content = UIFactory.ScrollList(panel.transform, out w._scroll, 2f);
-			UIFactory.Layout(w._scroll, flexY: 1f, minH: 60f);
+			UIFactory.Layout(w._scroll, flexibleH: 1f, minH: 60f);
 
 			var row = UIFactory.Row(panel.transform, 46f, 8f);
 			w._input = UIFactory.Input(row, "Say something…  (Enter)", "", 120, 46f);
-			UIFactory.Layout(w._input, flexX: 1f, minH: 46f);
+			UIFactory.Layout(w._input, flexibleW: 1f, minH: 46f);
 			w._send = UIFactory.Button(row, "Send", w.SendCurrent, ButtonStyle.Secondary, 46f);
 			UIFactory.Layout(w._send, minW: 90f, minH: 46f);
 			// Enter submits through the same path as the button, so both share the empty-text and

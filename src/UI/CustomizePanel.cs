@@ -29,7 +29,7 @@ namespace LastLie.UI
 
 			var titles = UIFactory.Rect(header, "Titles");
 			UIFactory.VList(titles, 0f, 0);
-			UIFactory.Layout(titles, flexX: 1f, minH: 60f);
+			UIFactory.Layout(titles, flexibleW: 1f, minH: 60f);
 			UIFactory.Layout(UIFactory.Text(titles, title, 15f, UITheme.TextDim,
 				TextAlignmentOptions.MidlineLeft, FontStyles.Bold), minH: 24f);
 			UIFactory.Layout(UIFactory.Text(titles, "Look is visible to everyone.", 15f,
@@ -50,7 +50,7 @@ namespace LastLie.UI
 				var value = UIFactory.Text(row, "", 17f, UITheme.Text,
 					TextAlignmentOptions.Center, FontStyles.Bold);
 				value.textWrappingMode = TextWrappingModes.NoWrap;
-				UIFactory.Layout(value, flexX: 1f, minH: 36f);
+				UIFactory.Layout(value, flexibleW: 1f, minH: 36f);
 
 				UIFactory.Layout(UIFactory.Button(row, ">", () => w.Step(slotCapture, 1),
 					ButtonStyle.Ghost, 36f), minW: 44f, minH: 36f);

@@ -90,7 +90,7 @@ namespace LastLie.UI
 				// Avatar disc — the one place this screen gets playful.
 				var avatar = UIAvatar.Create(row.transform, rowHeight * 0.82f);
 				// Disconnected players are drawn like the dead.
-				avatar.Set(p.Look, p.ColorIndex, isDead: !p.IsAlive || !p.IsConnected);
+				avatar.Set(p.Look, p.ColorIndex, dim: !p.IsAlive || !p.IsConnected);
 
 				string name = p.Name.ToString();
 				if (p.ClientId == me) name += "  <color=#7f8a9c>(you)</color>";
@@ -100,7 +100,7 @@ namespace LastLie.UI
 				nameLabel.richText = true;
 				nameLabel.textWrappingMode = TextWrappingModes.NoWrap;
 				nameLabel.overflowMode = TextOverflowModes.Ellipsis;
-				UIFactory.Layout(nameLabel, flexX: 1f, minH: rowHeight);
+				UIFactory.Layout(nameLabel, flexibleW: 1f, minH: rowHeight);
 
 				// A disconnect overrides any status the caller supplies; a null delegate or null
 				// result gives an empty column.

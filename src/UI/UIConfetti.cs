@@ -24,7 +24,7 @@ namespace LastLie.UI
             return c;
         }
 
-        public void Burst(int count, Color[] palette)
+        public void Burst(int count, params Color[] palette)
         {
             // Full rect size despite the name; the factors 0.45 and 0.55 below are what keep
             // spawns within and just above the centre-anchored area.

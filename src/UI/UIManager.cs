@@ -232,7 +232,7 @@ namespace LastLie.UI
             if (!inGame)
             {
                 // Connection in flight → the loading screen owns the display.
-                if (conn != null && conn.State != ConnState.Idle) return Loading;
+                if (conn != null && conn.State != ConnectionState.Offline) return Loading;
                 return _menuPage;
             }
 

@@ -48,7 +48,7 @@ namespace LastLie.Utilities
         /// The 29-byte cap keeps the text within FixedString32Bytes capacity.
         /// </summary>
         public static FixedString32Bytes ToFixed32(string s) => new FixedString32Bytes(Sanitize(s, 16, 29));
-        public static FixedString512Bytes ToFixed512(string s) => new FixedString512Bytes(Sanitize(s, 120, 500));
+        public static FixedString512Bytes ToFixed512(this string s) => new FixedString512Bytes(Sanitize(s, 120, 500));
 
         public static string FormatTime(float seconds)
         {

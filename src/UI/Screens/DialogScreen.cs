@@ -22,19 +22,19 @@ namespace LastLie.UI.Screens
             UIFactory.VList(card, 16, 34, TextAnchor.UpperLeft);
 
             _title = UIFactory.Text(card.transform, "", 32, UITheme.Text, style: FontStyles.Bold);
-            UIFactory.Layout(_title, prefH: 44);
+            UIFactory.Layout(_title, preferredH: 44);
 
             _message = UIFactory.Text(card.transform, "", 20, UITheme.TextDim, TextAlignmentOptions.TopLeft);
-            UIFactory.Layout(_message, prefH: 120, flexH: 1);
+            UIFactory.Layout(_message, preferredH: 120, flexibleH: 1);
 
             var row = UIFactory.Row(card.transform, 54, 12);
             row.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleRight;
 
             // B is added before A, so the primary button sits on the right of the row.
             _b = UIFactory.Button(row, "B", () => Choose(_actionB), ButtonStyle.Secondary, 56);
-            UIFactory.Layout(_b, prefW: 200, prefH: 54);
+            UIFactory.Layout(_b, preferredW: 200, preferredH: 54);
             _a = UIFactory.Button(row, "A", () => Choose(_actionA), ButtonStyle.Primary, 56);
-            UIFactory.Layout(_a, prefW: 200, prefH: 54);
+            UIFactory.Layout(_a, preferredW: 200, preferredH: 54);
         }
 
         /// <summary>Shows the dialog. A null action just closes it.</summary>

@@ -30,37 +30,37 @@ namespace LastLie.UI.Screens
             var head = UIFactory.Row(card.transform, 70, 16);
             var titles = UIFactory.Rect(head, "Titles");
             UIFactory.VList(titles, 2);
-            UIFactory.Layout(titles, prefH: 70, flexW: 1);
-            UIFactory.Layout(UIFactory.Text(titles, "DISCUSSION", 38, UITheme.Text, style: FontStyles.Bold), prefH: 42);
+            UIFactory.Layout(titles, preferredH: 70, flexibleW: 1);
+            UIFactory.Layout(UIFactory.Text(titles, "DISCUSSION", 38, UITheme.Text, style: FontStyles.Bold), preferredH: 42);
             _reason = UIFactory.Text(titles, "", 19, UITheme.Warning);
-            UIFactory.Layout(_reason, prefH: 26);
+            UIFactory.Layout(_reason, preferredH: 26);
 
             _timer = UIFactory.Text(head, "", 40, UITheme.Text, TextAlignmentOptions.MidlineRight, FontStyles.Bold);
-            UIFactory.Layout(_timer, prefW: 160, prefH: 70);
+            UIFactory.Layout(_timer, preferredW: 160, preferredH: 70);
 
             // Body: roster column | chat.
             var body = UIFactory.Row(card.transform, 520, 20);
             body.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = true;
 
             var roster = UIFactory.Panel(body, "Players", UITheme.PanelLight);
-            UIFactory.Layout(roster, prefW: 400, prefH: 520);
+            UIFactory.Layout(roster, preferredW: 400, preferredH: 520);
             UIFactory.VList(roster, 10, 18);
-            UIFactory.Layout(UIFactory.Text(roster.transform, "WHO'S HERE", 15, UITheme.TextDim, style: FontStyles.Bold), prefH: 20);
+            UIFactory.Layout(UIFactory.Text(roster.transform, "WHO'S HERE", 15, UITheme.TextDim, style: FontStyles.Bold), preferredH: 20);
             // Living players show a ready tag once they want to skip; dead players are labelled as
             // spectators.
             PlayerListView.Create(roster.transform, p => p.IsAlive ? (p.WantsSkip ? "<color=#4DEB99>READY TO VOTE</color>" : "") : "<color=#7f8a9c>SPECTATOR</color>");
 
             _chat = ChatWidget.Create(body.transform, "TALK IT OUT");
-            UIFactory.Layout(_chat.GetComponent<Image>(), prefH: 520, flexW: 1);
+            UIFactory.Layout(_chat.GetComponent<Image>(), preferredH: 520, flexibleW: 1);
 
             // Footer: vote-skip to end the discussion early.
             var foot = UIFactory.Row(card.transform, 58, 16);
             _waiting = UIFactory.Text(foot, "", 18, UITheme.TextDim);
-            UIFactory.Layout(_waiting, prefH: 58, flexW: 1);
+            UIFactory.Layout(_waiting, preferredH: 58, flexibleW: 1);
             // Does nothing when there is no session. The request is only sent; WantsSkip updates
             // later, and Tick then disables the button.
             _continue = UIFactory.Button(foot, "Continue to vote", () => GameSession.Instance?.Voting.RequestSkipDiscussion(), ButtonStyle.Primary, 58);
-            UIFactory.Layout(_continue, prefW: 320, prefH: 58);
+            UIFactory.Layout(_continue, preferredW: 320, preferredH: 58);
         }
 
         public override void Tick()

@@ -119,7 +119,7 @@ namespace LastLie.UI.Screens
             {
                 _personal.text = won ? "VICTORY" : "DEFEAT";
                 _personal.color = won ? UITheme.Success : UITheme.Liar;
-                AudioManager.Play(won ? Sfx.Victory : Sfx.Defeat);
+                AudioManager.Play(won ? Sfx.Win : Sfx.Lose);
                 if (won) _confetti.Burst(120, UITheme.Accent, UITheme.Warning, UITheme.Text, PlayerColorsSafe(), UITheme.Success);
             }
 

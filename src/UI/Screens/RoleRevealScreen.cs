@@ -154,7 +154,7 @@ namespace LastLie.UI.Screens
                 _flash.color = UITheme.WithAlpha(UITheme.Liar, 0.45f);
             }
             _objectives.text = sb.ToString();
-            AudioManager.Play(role == RoleType.Liar ? Sfx.Liar : Sfx.Reveal);
+            AudioManager.Play(role == RoleType.Liar ? Sfx.RoleLiar : Sfx.Reveal);
         }
     }
 }
