@@ -34,6 +34,7 @@ namespace LastLie.Map
             _m = palette;
             _meshSource = meshSource;
             _root = new GameObject("Map").transform;
+            _root.gameObject.SetActive(false);
 
             // Slab sits below the room floors (top at -0.35) and is 90 m square, wider than every
             // room, so it is a catch-all surface under the whole map; its collider is kept.
@@ -94,6 +95,7 @@ namespace LastLie.Map
             BuildCorridor(corridor);
             BuildMysteryPackage();
 
+            _root.gameObject.SetActive(true);
             var result = _root.gameObject;
             // Clearing these stops a later helper call from parenting under a finished map or
             // using a stale palette; any helper called outside Build will hit null.

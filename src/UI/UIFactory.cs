@@ -172,7 +172,7 @@ namespace LastLie.UI
 
         /// <summary>Changes the label of a button made here.</summary>
         public static void SetLabel(Button button, string label) =>
-            button.GetComponentInChildren<TextMeshProUGUI>().text = label;
+            button.GetComponentInChildren<TextMeshProUGUI>(true).text = label;
 
         /// <summary>A one-line input field; its placeholder is a TextMeshProUGUI.</summary>
         public static TMP_InputField Input(Transform parent, string placeholder, string text, int characterLimit, float height)

@@ -122,9 +122,8 @@ namespace LastLie.UI.Screens
             _ready.gameObject.SetActive(!host);
             _start.gameObject.SetActive(host);
             UIFactory.SetLabel(_leave, host ? "End room" : "Leave");
-            // Mirrors the server's start rules; the server still checks and answers with a toast.
+            // The server checks the start rules and answers a refused start with a toast.
             bool enough = players >= s.Config.minPlayers;
-            _start.interactable = enough && waiting == 0;
             _status.text = host
                 ? !enough ? $"Need at least {s.Config.minPlayers} players to start."
                     : waiting > 0 ? $"Waiting for {waiting} player(s) to get ready." : "Everyone is ready. Start when you like."
