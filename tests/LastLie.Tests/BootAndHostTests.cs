@@ -13,30 +13,19 @@ namespace LastLie.Tests
     {
         public BootAndHostTests() => Boot();
 
-        static void BackToMenu()
-        {
-            if (ConnectionService.Instance.State != ConnectionState.Offline) ConnectionService.Instance.Leave();
-            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && Manager.Menu.Visible || Manager.Play.Visible));
-        }
-
         [Fact]
         public void Boots_to_the_main_menu_with_the_menu_scene_filled()
         {
             BackToMenu();
             Assert.NotEmpty(Object.FindObjectsByType<MenuBackdrop>(FindObjectsSortMode.None));
-            Assert.True(Manager.Menu.Visible || Manager.Play.Visible);
+            Assert.True(Manager.Menu.Visible);
         }
 
         [Fact]
         public void Hosting_from_the_play_page_reaches_the_lobby_and_a_lone_host_cannot_start()
         {
             BackToMenu();
-            if (Manager.Menu.Visible) Click(Manager.Menu, "Play");
-            Assert.True(RunUntil(() => Manager.Play.Visible));
-            Field(Manager.Play, "Port").text = FreePort().ToString();
-            Click(Manager.Play, "Host room");
-
-            Assert.True(RunUntil(() => Manager.Lobby.Visible && GameSession.Instance != null));
+            HostFromPlayPage();
             Assert.Equal("Game", SceneManager.GetActiveScene().name);
             Assert.NotEmpty(Object.FindObjectsByType<TaskStation>(FindObjectsSortMode.None));
             Assert.Equal(1, GameSession.Instance.Players.Count);

@@ -5,9 +5,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using LastLie.Core;
+using LastLie.Gameplay;
+using LastLie.Networking;
 using LastLie.UI;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -70,6 +73,25 @@ namespace LastLie.Tests
         /// <summary>Whether any visible text on the canvas contains this.</summary>
         public static bool Shows(string text) =>
             Manager.Canvas.GetComponentsInChildren<TextMeshProUGUI>().Any(t => t.text != null && t.text.Contains(text));
+
+        /// <summary>Leaves any room and waits for the menu.</summary>
+        public static void BackToMenu()
+        {
+            if (ConnectionService.Instance.State != ConnectionState.Offline) ConnectionService.Instance.Leave();
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MainMenu" && (Manager.Menu.Visible || Manager.Play.Visible)));
+            if (Manager.Play.Visible) Click(Manager.Play, "Back");
+            Assert.True(RunUntil(() => Manager.Menu.Visible));
+        }
+
+        /// <summary>Menu → Play → host on a free port, until the lobby shows.</summary>
+        public static void HostFromPlayPage()
+        {
+            Click(Manager.Menu, "Play");
+            Assert.True(RunUntil(() => Manager.Play.Visible));
+            Field(Manager.Play, "Port").text = FreePort().ToString();
+            Click(Manager.Play, "Host room");
+            Assert.True(RunUntil(() => Manager.Lobby.Visible && GameSession.Instance != null));
+        }
 
         public static int FreePort()
         {
