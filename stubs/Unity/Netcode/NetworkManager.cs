@@ -1,9 +1,12 @@
 // Stand-in for Unity Netcode's NetworkManager (+ NetworkClient, NetworkTime, NetworkSceneManager):
 // host/client start and shutdown, connection approval, connected clients, server clock and
-// server-driven scene loads. Peers are reached only through the transport's INetLink.
+// server-driven scene loads, and the messages between peers: connection handshake and sync,
+// spawns, variables, transforms, RPCs. Peers are reached only through the transport's INetLink.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
@@ -34,7 +37,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
 
         /// <summary>Seconds on the server's clock, which starts when the server starts.</summary>
-        public NetworkTime ServerTime => new NetworkTime(IsListening ? _clock.Elapsed.TotalSeconds : 0);
+        public NetworkTime ServerTime => new NetworkTime(IsListening ? _clock.Elapsed.TotalSeconds + _clockOffset : 0);
 
         internal NetworkSpawnManager SpawnManager { get; private set; }
 
@@ -43,6 +46,13 @@ namespace Unity.Netcode
         readonly Stopwatch _clock = new Stopwatch();
         INetLink _link;
         bool _shuttingDown;
+        /// <summary>Client: server clock minus ours (the server's is 0).</summary>
+        double _clockOffset;
+        double _nextTimeSync;
+        /// <summary>Client: the connection to the server was made.</summary>
+        bool _connected;
+        /// <summary>Client: a scene the server sent that has not loaded yet.</summary>
+        string _awaitScene;
 
         public sealed class ConnectionApprovalResponse
         {
@@ -99,7 +109,12 @@ namespace Unity.Netcode
             SceneManager = new NetworkSceneManager(this);
             SpawnManager = new NetworkSpawnManager(this);
             _clock.Restart();
+            _clockOffset = 0;
+            _nextTimeSync = 0;
+            _connected = false;
+            _awaitScene = null;
             PlayerLoopRunner.FrameStarted += Poll;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
             return true;
         }
 
@@ -109,32 +124,220 @@ namespace Unity.Netcode
             _clientIds.Add(clientId);
         }
 
-        /// <summary>Per frame: handles what arrived on the link.</summary>
+        /// <summary>
+        /// Per frame: handles what arrived on the link (a client stops reading while it loads a
+        /// scene the server sent, so what follows finds that scene), then sends what changed.
+        /// </summary>
         void Poll()
         {
-            while (_link != null && _link.TryReceive(out var e))
+            while (_link != null && _awaitScene == null && _link.TryReceive(out var e))
             {
-                // A client that loses (or never reaches) the server shuts down; Shutdown raises
-                // OnClientDisconnectCallback for the local client with DisconnectReason set.
-                if (e.Type == NetEventType.Disconnected && !IsServer && e.Peer == ServerClientId)
+                try { Handle(e); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+            if (_link != null) SendChanges();
+        }
+
+        /// <summary>Changed network variables (the server's, or an owner's own), transforms from
+        /// their authority, and on the server its clock once a second.</summary>
+        void SendChanges()
+        {
+            foreach (var obj in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
+            {
+                for (int b = 0; b < obj.Behaviours.Length; b++)
                 {
-                    if (string.IsNullOrEmpty(DisconnectReason)) DisconnectReason = $"[Disconnect Event][{e.Reason}]";
-                    Shutdown(true);
+                    var behaviour = obj.Behaviours[b];
+                    if (behaviour is NetworkTransform nt) nt.Tick();
+                    for (int v = 0; v < behaviour.NetworkVariableFields.Count; v++)
+                    {
+                        var variable = behaviour.NetworkVariableFields[v];
+                        if (!variable.IsDirty) continue;
+                        variable.IsDirty = false;
+                        if (!IsServer && !obj.IsOwner) continue;
+                        var w = Message(Msg.Var);
+                        w.Write(obj.NetworkObjectId); w.Write((byte)b); w.Write((byte)v);
+                        variable.WriteValue(w);
+                        SendToPeers(Bytes(w));
+                    }
+                }
+            }
+            if (IsServer && _clock.Elapsed.TotalSeconds >= _nextTimeSync)
+            {
+                _nextTimeSync = _clock.Elapsed.TotalSeconds + 1;
+                var w = Message(Msg.Time);
+                w.Write(ServerTime.Time);
+                SendToClients(Bytes(w));
+            }
+        }
+
+        void Handle(NetEvent e)
+        {
+            if (e.Type == NetEventType.Connected)
+            {
+                if (IsServer) return;
+                _connected = true;
+                var hello = Message(Msg.Hello);
+                hello.Write(NetworkConfig.ConnectionData.Length);
+                hello.Write(NetworkConfig.ConnectionData);
+                Send(ServerClientId, hello);
+            }
+            else if (e.Type == NetEventType.Disconnected)
+            {
+                if (IsServer) { DropClient(e.Peer); return; }
+                // A connection that was made and then lost carries the transport's reason; one
+                // never made (nobody listening) leaves DisconnectReason empty.
+                if (_connected && string.IsNullOrEmpty(DisconnectReason)) DisconnectReason = $"[Disconnect Event][{e.Reason}]";
+                Shutdown(true);
+            }
+            else
+            {
+                var r = new BinaryReader(new MemoryStream(e.Data));
+                var type = (Msg)r.ReadByte();
+                if (IsServer && type != Msg.Hello && !_clients.ContainsKey(e.Peer)) return;
+                switch (type)
+                {
+                    case Msg.Hello: if (!_clients.ContainsKey(e.Peer)) Approve(e.Peer, r.ReadBytes(r.ReadInt32())); break;
+                    case Msg.SyncDone:
+                        var connected = Message(Msg.Connected);
+                        connected.Write(e.Peer);
+                        Send(e.Peer, connected);
+                        Raise(OnClientConnectedCallback, e.Peer);
+                        SceneManager.RaiseSynchronizeComplete(e.Peer);
+                        break;
+                    case Msg.Reason: DisconnectReason = r.ReadString(); break;
+                    case Msg.Approved:
+                        LocalClientId = r.ReadUInt64();
+                        SetServerTime(r.ReadDouble());
+                        AddClient(LocalClientId);
+                        break;
+                    case Msg.Scene:
+                        _awaitScene = r.ReadString();
+                        UnityEngine.SceneManagement.SceneManager.LoadScene(_awaitScene, LoadSceneMode.Single);
+                        break;
+                    case Msg.Spawn: SpawnManager.SpawnRemote(r); break;
+                    case Msg.SyncEnd: Send(ServerClientId, Message(Msg.SyncDone)); break;
+                    case Msg.Connected: Raise(OnClientConnectedCallback, r.ReadUInt64()); break;
+                    case Msg.Despawn:
+                        if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out var gone)) SpawnManager.Despawn(gone, true);
+                        break;
+                    case Msg.Time: SetServerTime(r.ReadDouble()); break;
+                    case Msg.Var: ReceiveVariable(r, e); break;
+                    case Msg.Transform: ReceiveTransform(r, e); break;
+                    case Msg.Rpc: RpcRouter.Receive(this, r, e.Peer); break;
                 }
             }
         }
 
         /// <summary>
+        /// Server: runs approval on a client's payload. A rejected client gets the reason and is
+        /// closed; an approved one gets its id, the current scene and every spawned object, and
+        /// counts as connected once it reports that it has applied them.
+        /// </summary>
+        void Approve(ulong clientId, byte[] payload)
+        {
+            var response = new ConnectionApprovalResponse { Approved = true };
+            if (NetworkConfig.ConnectionApproval && ConnectionApprovalCallback != null)
+                ConnectionApprovalCallback(new ConnectionApprovalRequest { ClientNetworkId = clientId, Payload = payload }, response);
+            if (!response.Approved)
+            {
+                var reason = Message(Msg.Reason);
+                reason.Write(response.Reason ?? string.Empty);
+                Send(clientId, reason);
+                _link.Disconnect(clientId);
+                return;
+            }
+            AddClient(clientId);
+            var approved = Message(Msg.Approved);
+            approved.Write(clientId);
+            approved.Write(ServerTime.Time);
+            Send(clientId, approved);
+            var scene = Message(Msg.Scene);
+            scene.Write(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Send(clientId, scene);
+            foreach (var obj in SpawnManager.SpawnedObjects.Values) Send(clientId, SpawnManager.SpawnMessage(obj));
+            Send(clientId, Message(Msg.SyncEnd));
+        }
+
+        /// <summary>Server: a client's connection closed. Handlers run first, then its player
+        /// object is despawned and destroyed (on every peer) and the client is forgotten.</summary>
+        void DropClient(ulong clientId)
+        {
+            if (!_clients.TryGetValue(clientId, out var client)) return;
+            Raise(OnClientDisconnectCallback, clientId);
+            if (client.PlayerObject != null && client.PlayerObject.IsSpawned) SpawnManager.Despawn(client.PlayerObject, true);
+            _clients.Remove(clientId);
+            _clientIds.Remove(clientId);
+        }
+
+        void ReceiveVariable(BinaryReader r, NetEvent e)
+        {
+            if (!SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out var obj)) return;
+            var variable = obj.Behaviours[r.ReadByte()].NetworkVariableFields[r.ReadByte()];
+            // On the server, only an owner-writable variable of the sender's own object is taken.
+            if (IsServer && (variable.WritePerm != NetworkVariableWritePermission.Owner || obj.OwnerClientId != e.Peer)) return;
+            variable.ReadValue(r, notify: true);
+            if (IsServer) SendToClients(e.Data, e.Peer);
+        }
+
+        void ReceiveTransform(BinaryReader r, NetEvent e)
+        {
+            if (!SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out var obj)) return;
+            if (!(obj.Behaviours[r.ReadByte()] is NetworkTransform nt)) return;
+            if (IsServer && (nt.IsServerAuthoritative || obj.OwnerClientId != e.Peer)) return;
+            nt.Apply(NetCodec.Read<Vector3>(r), NetCodec.Read<Quaternion>(r));
+            if (IsServer) SendToClients(e.Data, e.Peer);
+        }
+
+        void SetServerTime(double serverTime) => _clockOffset = serverTime - _clock.Elapsed.TotalSeconds;
+
+        void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name == _awaitScene) _awaitScene = null;
+        }
+
+        internal static BinaryWriter Message(Msg type)
+        {
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write((byte)type);
+            return w;
+        }
+
+        internal static byte[] Bytes(BinaryWriter w) => ((MemoryStream)w.BaseStream).ToArray();
+
+        internal void Send(ulong peer, BinaryWriter w) => Send(peer, Bytes(w));
+
+        internal void Send(ulong peer, byte[] message) => _link?.Send(peer, message);
+
+        /// <summary>Server: to every connected remote client but one.</summary>
+        internal void SendToClients(byte[] message, ulong except = ServerClientId)
+        {
+            if (_link == null || !IsServer || _shuttingDown) return;
+            foreach (var id in _clientIds) if (id != ServerClientId && id != except) _link.Send(id, message);
+        }
+
+        /// <summary>From the server to every client, from a client to the server.</summary>
+        internal void SendToPeers(byte[] message)
+        {
+            if (IsServer) SendToClients(message);
+            else _link?.Send(ServerClientId, message);
+        }
+
+        /// <summary>
         /// Despawns and destroys spawned objects, raises OnClientDisconnectCallback for the local
         /// client (handlers still see IsServer/IsClient), then closes the link and clears state.
+        /// A host tells its clients why they are being disconnected.
         /// </summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!IsListening || _shuttingDown) return;
+            var reason = Message(Msg.Reason);
+            reason.Write("Disconnected due to host shutting down.");
+            SendToClients(Bytes(reason));
             _shuttingDown = true;
             SpawnManager.DespawnAll();
             Raise(OnClientDisconnectCallback, LocalClientId);
             PlayerLoopRunner.FrameStarted -= Poll;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
             _link.Close();
             _link = null;
             _clients.Clear();
@@ -142,6 +345,7 @@ namespace Unity.Netcode
             _clock.Reset();
             IsListening = IsServer = IsClient = false;
             LocalClientId = 0;
+            _awaitScene = null;
             _shuttingDown = false;
         }
 
@@ -152,6 +356,9 @@ namespace Unity.Netcode
             catch (Exception e) { Debug.LogException(e); }
         }
     }
+
+    /// <summary>Message types on the wire; each message starts with one.</summary>
+    internal enum Msg : byte { Hello, Reason, Approved, Scene, Spawn, SyncEnd, SyncDone, Connected, Despawn, Time, Var, Transform, Rpc }
 
     public class NetworkClient
     {
@@ -172,7 +379,7 @@ namespace Unity.Netcode
     {
         public delegate void OnSynchronizeCompleteDelegateHandler(ulong clientId);
 
-        /// <summary>Raised on the server when a client has loaded the server's scene.</summary>
+        /// <summary>Raised on the server when a client has loaded the server's scene and objects.</summary>
         public event OnSynchronizeCompleteDelegateHandler OnSynchronizeComplete;
 
         readonly NetworkManager _manager;
@@ -183,7 +390,16 @@ namespace Unity.Netcode
         {
             if (!_manager.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
             UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName, loadSceneMode);
+            var w = NetworkManager.Message(Msg.Scene);
+            w.Write(sceneName);
+            _manager.SendToClients(NetworkManager.Bytes(w));
             return SceneEventProgressStatus.Started;
+        }
+
+        internal void RaiseSynchronizeComplete(ulong clientId)
+        {
+            try { OnSynchronizeComplete?.Invoke(clientId); }
+            catch (Exception e) { Debug.LogException(e); }
         }
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for Unity Netcode's NetworkObject and its spawn manager: ids, owner, spawn/despawn and
-// the OnNetworkSpawn/OnNetworkDespawn calls on the object's NetworkBehaviours.
+// the OnNetworkSpawn/OnNetworkDespawn calls on the object's NetworkBehaviours. The server's spawns
+// and despawns are repeated on every client from the same prefab, with the same ids and owner.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -57,18 +59,66 @@ namespace Unity.Netcode
 
         internal NetworkSpawnManager(NetworkManager manager) { _manager = manager; }
 
+        /// <summary>Server: spawns here, then on every client (with the variables' values).</summary>
         internal void Spawn(NetworkObject obj, ulong ownerClientId, bool playerObject, bool destroyWithScene)
         {
-            obj.NetworkObjectId = _nextId++;
+            Register(obj, _nextId++, ownerClientId, playerObject, destroyWithScene);
+            _manager.SendToClients(SpawnMessage(obj));
+            foreach (var behaviour in obj.Behaviours)
+                foreach (var variable in behaviour.NetworkVariableFields) variable.IsDirty = false;
+            NotifySpawned(obj);
+        }
+
+        /// <summary>What a client needs to spawn the object: prefab, ids, owner, pose and the
+        /// current value of every network variable.</summary>
+        internal byte[] SpawnMessage(NetworkObject obj)
+        {
+            var w = NetworkManager.Message(Msg.Spawn);
+            w.Write(obj.GlobalObjectIdHash);
+            w.Write(obj.NetworkObjectId);
+            w.Write(obj.OwnerClientId);
+            w.Write(obj.IsPlayerObject);
+            w.Write(obj.DestroyWithScene);
+            NetCodec.Write(w, obj.transform.position);
+            NetCodec.Write(w, obj.transform.rotation);
+            foreach (var behaviour in obj.Behaviours)
+                foreach (var variable in behaviour.NetworkVariableFields) variable.WriteValue(w);
+            return NetworkManager.Bytes(w);
+        }
+
+        /// <summary>Client: instantiates the server's object from the same prefab, without change
+        /// events for the values it arrives with.</summary>
+        internal void SpawnRemote(BinaryReader r)
+        {
+            uint prefab = r.ReadUInt32();
+            ulong id = r.ReadUInt64(), owner = r.ReadUInt64();
+            bool playerObject = r.ReadBoolean(), destroyWithScene = r.ReadBoolean();
+            var position = NetCodec.Read<Vector3>(r);
+            var rotation = NetCodec.Read<Quaternion>(r);
+            var prefabs = _manager.NetworkConfig.Prefabs.Prefabs;
+            if (prefab == 0 || prefab > prefabs.Count || SpawnedObjects.ContainsKey(id)) return;
+            var obj = UnityEngine.Object.Instantiate(prefabs[(int)prefab - 1].Prefab, position, rotation).GetComponent<NetworkObject>();
+            Register(obj, id, owner, playerObject, destroyWithScene);
+            foreach (var behaviour in obj.Behaviours)
+                foreach (var variable in behaviour.NetworkVariableFields) variable.ReadValue(r, notify: false);
+            NotifySpawned(obj);
+        }
+
+        void Register(NetworkObject obj, ulong id, ulong ownerClientId, bool playerObject, bool destroyWithScene)
+        {
+            obj.NetworkObjectId = id;
             obj.OwnerClientId = ownerClientId;
             obj.IsPlayerObject = playerObject;
             obj.DestroyWithScene = destroyWithScene;
             obj.IsSpawned = true;
-            SpawnedObjects[obj.NetworkObjectId] = obj;
+            SpawnedObjects[id] = obj;
             if (playerObject && _manager.ConnectedClients.TryGetValue(ownerClientId, out var client)) client.PlayerObject = obj;
-
             obj.Behaviours = obj.GetComponentsInChildren<NetworkBehaviour>();
             foreach (var behaviour in obj.Behaviours) behaviour.InitializeVariables(obj);
+        }
+
+        static void NotifySpawned(NetworkObject obj)
+        {
             foreach (var behaviour in obj.Behaviours)
             {
                 try { behaviour.OnNetworkSpawn(); }
@@ -76,9 +126,16 @@ namespace Unity.Netcode
             }
         }
 
+        /// <summary>On the server, despawns on every client too.</summary>
         internal void Despawn(NetworkObject obj, bool destroy)
         {
             if (!obj.IsSpawned) return;
+            if (_manager.IsServer)
+            {
+                var w = NetworkManager.Message(Msg.Despawn);
+                w.Write(obj.NetworkObjectId);
+                _manager.SendToClients(NetworkManager.Bytes(w));
+            }
             foreach (var behaviour in obj.Behaviours)
             {
                 try { behaviour.OnNetworkDespawn(); }

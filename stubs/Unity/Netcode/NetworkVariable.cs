@@ -1,6 +1,6 @@
 // Stand-in for Unity Netcode's NetworkVariable<T>, NetworkList<T> and their permissions and events:
 // values with change callbacks, write rights checked once spawned, and a dirty flag plus value
-// (de)serialization for replication.
+// (de)serialization for replication (a whole value, or a whole list, per change).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -40,8 +40,9 @@ namespace Unity.Netcode
 
         internal abstract void WriteValue(BinaryWriter writer);
 
-        /// <summary>Replaces the value with one received, raising the change events.</summary>
-        internal abstract void ReadValue(BinaryReader reader);
+        /// <summary>Replaces the value with one received; with notify, raising the change events
+        /// (none for the value an object spawns with).</summary>
+        internal abstract void ReadValue(BinaryReader reader, bool notify);
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -80,7 +81,12 @@ namespace Unity.Netcode
 
         internal override void WriteValue(BinaryWriter writer) => NetCodec.Write(writer, _value);
 
-        internal override void ReadValue(BinaryReader reader) => Set(NetCodec.Read<T>(reader));
+        internal override void ReadValue(BinaryReader reader, bool notify)
+        {
+            var value = NetCodec.Read<T>(reader);
+            if (!notify) _value = value;
+            else if (!EqualityComparer<T>.Default.Equals(_value, value)) Set(value);
+        }
     }
 
     public struct NetworkListEvent<T>
@@ -141,17 +147,45 @@ namespace Unity.Netcode
         void Raise(NetworkListEvent<T>.EventType type, int index, T value, T previous = default)
         {
             IsDirty = true;
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Index = index, Value = value, PreviousValue = previous });
+            Notify(type, index, value, previous);
         }
+
+        void Notify(NetworkListEvent<T>.EventType type, int index, T value, T previous = default)
+            => OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Index = index, Value = value, PreviousValue = previous });
 
         /// <summary>Writes the whole list (the state a late joiner receives).</summary>
         internal override void WriteValue(BinaryWriter writer) => NetCodec.Write(writer, _list.ToArray());
 
-        internal override void ReadValue(BinaryReader reader)
+        /// <summary>Takes the whole list received; with notify, raises one Value event per changed
+        /// entry, then RemoveAt for each dropped tail entry or Add for each new one.</summary>
+        internal override void ReadValue(BinaryReader reader, bool notify)
         {
-            _list.Clear();
-            _list.AddRange(NetCodec.Read<T[]>(reader));
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Full });
+            var items = NetCodec.Read<T[]>(reader);
+            if (!notify)
+            {
+                _list.Clear();
+                _list.AddRange(items);
+                return;
+            }
+            for (int i = 0; i < Math.Min(items.Length, _list.Count); i++)
+            {
+                if (_list[i].Equals(items[i])) continue;
+                var previous = _list[i];
+                _list[i] = items[i];
+                Notify(NetworkListEvent<T>.EventType.Value, i, items[i], previous);
+            }
+            while (_list.Count > items.Length)
+            {
+                int last = _list.Count - 1;
+                var item = _list[last];
+                _list.RemoveAt(last);
+                Notify(NetworkListEvent<T>.EventType.RemoveAt, last, item);
+            }
+            for (int i = _list.Count; i < items.Length; i++)
+            {
+                _list.Add(items[i]);
+                Notify(NetworkListEvent<T>.EventType.Add, i, items[i]);
+            }
         }
     }
 }

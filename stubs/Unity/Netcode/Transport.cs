@@ -1,7 +1,13 @@
 // Stand-in for Unity Netcode's NetworkTransport and Unity Transport (UTP), plus the seam beneath
-// them: INetLink is the wire the NetworkManager talks through. For now the only link is
-// NoWireLink (one process: a server nobody reaches, a client that reaches nobody).
+// them: INetLink is the wire the NetworkManager talks through. TcpLink is that wire over TCP:
+// length-prefixed messages, one background reader thread per socket feeding a queue that the
+// NetworkManager drains on the main thread.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -21,7 +27,7 @@ namespace Unity.Netcode
         /// <summary>The remote peer's client id; a client's only peer is the server (0).</summary>
         public ulong Peer;
         public byte[] Data;
-        /// <summary>Why a peer disconnected, e.g. "MaxConnectionAttempts", "ClosedByRemote", "Timeout".</summary>
+        /// <summary>Why a peer disconnected, e.g. "MaxConnectionAttempts", "ClosedByRemote".</summary>
         public string Reason;
     }
 
@@ -36,33 +42,119 @@ namespace Unity.Netcode
         void Close();
     }
 
-    /// <summary>No wire: listening succeeds with nobody to come, and connecting gives up after
-    /// the connect timeout times the attempts, as a client that finds no server.</summary>
-    internal sealed class NoWireLink : INetLink
+    /// <summary>TCP wire. The server numbers accepted peers 1, 2, ...; a client's peer is 0. A peer
+    /// closed here raises no event; one lost from the other side raises Disconnected.</summary>
+    internal sealed class TcpLink : INetLink
     {
-        long _giveUpAt = -1;
+        readonly ConcurrentQueue<NetEvent> _events = new ConcurrentQueue<NetEvent>();
+        readonly ConcurrentDictionary<ulong, Socket> _peers = new ConcurrentDictionary<ulong, Socket>();
+        TcpListener _listener;
+        long _lastPeer;
+        volatile bool _closed;
 
-        public bool Listen(string address, ushort port) => true;
+        public bool Listen(string address, ushort port)
+        {
+            try
+            {
+                _listener = new TcpListener(IPAddress.Parse(address), port);
+                _listener.Start();
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"[Netcode] Cannot listen on {address}:{port}: {e.Message}");
+                return false;
+            }
+            Run(() =>
+            {
+                while (!_closed)
+                {
+                    Socket socket;
+                    try { socket = _listener.AcceptSocket(); }
+                    catch (Exception) { return; }
+                    Add((ulong)Interlocked.Increment(ref _lastPeer), socket);
+                }
+            });
+            return true;
+        }
 
+        /// <summary>Tries up to maxConnectAttempts times, each attempt taking connectTimeoutMs.</summary>
         public bool Connect(string address, ushort port, int connectTimeoutMs, int maxConnectAttempts)
         {
-            _giveUpAt = Environment.TickCount64 + (long)connectTimeoutMs * Math.Max(1, maxConnectAttempts);
+            if (!IPAddress.TryParse(address, out var ip)) return false;
+            Run(() =>
+            {
+                for (int i = 0; i < Math.Max(1, maxConnectAttempts) && !_closed; i++)
+                {
+                    long started = Environment.TickCount64;
+                    var socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                    try
+                    {
+                        if (socket.ConnectAsync(ip, port).Wait(connectTimeoutMs)) { Add(NetworkManager.ServerClientId, socket); return; }
+                    }
+                    catch (Exception) { }
+                    socket.Dispose();
+                    long rest = connectTimeoutMs - (Environment.TickCount64 - started);
+                    if (rest > 0) Thread.Sleep((int)rest);
+                }
+                if (!_closed) _events.Enqueue(new NetEvent { Type = NetEventType.Disconnected, Peer = NetworkManager.ServerClientId, Reason = "MaxConnectionAttempts" });
+            });
             return true;
         }
 
-        public void Send(ulong peer, byte[] message) { }
-
-        public void Disconnect(ulong peer) { }
-
-        public bool TryReceive(out NetEvent e)
+        public void Send(ulong peer, byte[] message)
         {
-            e = new NetEvent { Type = NetEventType.Disconnected, Peer = NetworkManager.ServerClientId, Reason = "MaxConnectionAttempts" };
-            if (_giveUpAt < 0 || Environment.TickCount64 < _giveUpAt) return false;
-            _giveUpAt = -1;
-            return true;
+            if (!_peers.TryGetValue(peer, out var socket)) return;
+            var frame = new byte[4 + message.Length];
+            BitConverter.TryWriteBytes(frame, message.Length);
+            message.CopyTo(frame, 4);
+            try { socket.Send(frame); }
+            catch (Exception) { }   // the reader thread reports the loss
         }
 
-        public void Close() => _giveUpAt = -1;
+        public void Disconnect(ulong peer)
+        {
+            if (_peers.TryRemove(peer, out var socket)) socket.Close();
+        }
+
+        public bool TryReceive(out NetEvent e) => _events.TryDequeue(out e);
+
+        public void Close()
+        {
+            _closed = true;
+            _listener?.Stop();
+            foreach (var peer in new List<ulong>(_peers.Keys)) Disconnect(peer);
+        }
+
+        void Add(ulong peer, Socket socket)
+        {
+            socket.NoDelay = true;
+            _peers[peer] = socket;
+            if (_closed) { Disconnect(peer); return; }
+            _events.Enqueue(new NetEvent { Type = NetEventType.Connected, Peer = peer });
+            Run(() => Read(peer, socket));
+        }
+
+        void Read(ulong peer, Socket socket)
+        {
+            try
+            {
+                using var stream = new NetworkStream(socket, false);
+                var header = new byte[4];
+                while (true)
+                {
+                    stream.ReadExactly(header);
+                    var data = new byte[BitConverter.ToInt32(header)];
+                    stream.ReadExactly(data);
+                    _events.Enqueue(new NetEvent { Type = NetEventType.Data, Peer = peer, Data = data });
+                }
+            }
+            catch (Exception) { }
+            if (!_peers.TryRemove(new KeyValuePair<ulong, Socket>(peer, socket))) return;
+            socket.Close();
+            _events.Enqueue(new NetEvent { Type = NetEventType.Disconnected, Peer = peer, Reason = "ClosedByRemote" });
+        }
+
+        static void Run(ThreadStart work) => new Thread(work) { IsBackground = true }.Start();
     }
 }
 
@@ -90,7 +182,7 @@ namespace Unity.Netcode.Transports.UTP
 
         internal override INetLink Open(bool server)
         {
-            var link = new NoWireLink();
+            var link = new TcpLink();
             var data = ConnectionData;
             bool opened = server
                 ? link.Listen(string.IsNullOrEmpty(data.ServerListenAddress) ? data.Address : data.ServerListenAddress, data.Port)
