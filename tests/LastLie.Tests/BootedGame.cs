@@ -67,8 +67,9 @@ namespace LastLie.Tests
             Frames(2);
         }
 
-        public static TMP_InputField Field(UIScreen screen, string placeholder) =>
-            screen.Root.GetComponentsInChildren<TMP_InputField>().First(f => ((TMP_Text)f.placeholder).text == placeholder);
+        /// <summary>The screen's input field with this placeholder (the nth, for repeated ones).</summary>
+        public static TMP_InputField Field(UIScreen screen, string placeholder, int nth = 0) =>
+            screen.Root.GetComponentsInChildren<TMP_InputField>().Where(f => ((TMP_Text)f.placeholder).text == placeholder).ElementAt(nth);
 
         /// <summary>Whether any visible text on the canvas contains this.</summary>
         public static bool Shows(string text) =>
@@ -83,14 +84,16 @@ namespace LastLie.Tests
             Assert.True(RunUntil(() => Manager.Menu.Visible));
         }
 
-        /// <summary>Menu → Play → host on a free port, until the lobby shows.</summary>
-        public static void HostFromPlayPage()
+        /// <summary>Menu → Play → host on a free port, until the lobby shows; returns the port.</summary>
+        public static int HostFromPlayPage()
         {
             Click(Manager.Menu, "Play");
             Assert.True(RunUntil(() => Manager.Play.Visible));
-            Field(Manager.Play, "Port").text = FreePort().ToString();
+            int port = FreePort();
+            Field(Manager.Play, "Port").text = port.ToString();
             Click(Manager.Play, "Host room");
             Assert.True(RunUntil(() => Manager.Lobby.Visible && GameSession.Instance != null));
+            return port;
         }
 
         public static int FreePort()
