@@ -86,14 +86,8 @@ namespace LastLie.UI.Screens
             if (s != null && s.TryGetLocal(out var me)) s.RequestReady(!me.IsReady);
         }
 
-        /// <summary>Renames in the room and keeps the name for the next session too.</summary>
-        private void Rename()
-        {
-            var s = GameSession.Instance;
-            if (s == null || string.IsNullOrWhiteSpace(_name.text)) return;
-            s.RequestRename(_name.text);
-            ConnectionService.Instance.PlayerName = _name.text;
-        }
+        /// <summary>Renames in this room; the server sanitizes the name.</summary>
+        private void Rename() => GameSession.Instance?.RequestRename(_name.text);
 
         public override void Tick()
         {
