@@ -126,6 +126,9 @@ namespace Unity.Services.Multiplayer
                     Directory.CreateDirectory(Folder);
                     published = Path.Combine(Folder, code);
                     File.WriteAllText(published, port.ToString());
+                    // The service forgets a session whose host is gone, even one that never left.
+                    string file = published;
+                    AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(file);
                 }
                 return Task.FromResult<ISession>(new Session(code, published));
             }
