@@ -82,6 +82,8 @@ namespace UnityEngine.SceneManagement
                 _active = scene;
             }
             scene._data.Loaded = true;
+            // The player's log names each scene it loads.
+            Debug.Log($"Loaded scene '{sceneName}'");
             if (sceneLoaded == null)
             {
                 return;
