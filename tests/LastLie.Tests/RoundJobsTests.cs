@@ -26,10 +26,10 @@ namespace LastLie.Tests
         public RoundJobsTests() => Boot();
 
         /// <summary>A hosted round on short timers with bots B1 and B2, in Gameplay; the config is restored after.</summary>
-        sealed class Round : IDisposable
+        internal sealed class Round : IDisposable
         {
             readonly GameConfig _saved = UnityEngine.Object.Instantiate(GameDatabase.Config);
-            PlayerProcess _b1, _b2;
+            internal PlayerProcess _b1, _b2;
             public GameSession S => GameSession.Instance;
 
             public Round(float gameplay = 120f, float discussion = 60f, string botArgs = "", Action<GameConfig> tune = null)
@@ -62,7 +62,7 @@ namespace LastLie.Tests
         }
 
         /// <summary>Keeps what the in-process game logs (Debug.Log writes to Console.Out).</summary>
-        sealed class LogTap : StringWriter
+        internal sealed class LogTap : StringWriter
         {
             readonly TextWriter _out = Console.Out;
             public LogTap() => Console.SetOut(this);
@@ -72,7 +72,7 @@ namespace LastLie.Tests
 
         static PlayerController Me => PlayerController.Local;
 
-        static void StandAt(Vector3 p)
+        internal static void StandAt(Vector3 p)
         {
             p.y = Me.transform.position.y;
             Me.TeleportRpc(p, 0f);
@@ -80,7 +80,7 @@ namespace LastLie.Tests
         }
 
         /// <summary>Holds "interact" (the interactor's hold input) until the condition holds.</summary>
-        static bool Hold(Func<bool> done, float seconds = 6f)
+        internal static bool Hold(Func<bool> done, float seconds = 6f)
         {
             var i = Me.GetComponent<PlayerInteractor>();
             i.BotHold = false;
@@ -90,7 +90,7 @@ namespace LastLie.Tests
             finally { i.BotHold = false; }
         }
 
-        static Vector3 FarFrom(Vector3 p) => UnityEngine.Object.FindObjectsByType<TaskStation>(FindObjectsSortMode.None)
+        internal static Vector3 FarFrom(Vector3 p) => UnityEngine.Object.FindObjectsByType<TaskStation>(FindObjectsSortMode.None)
             .Select(t => t.Position).OrderByDescending(t => Vector3.Distance(t, p)).First();
 
         static string[] Texts(Component c) => c.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
