@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's attributes. RequireComponent is honoured by AddComponent,
 // RuntimeInitializeOnLoadMethod by PlayerLoopRunner, SerializeField by JsonUtility; the editor-only
-// ones (Header, Tooltip, TextArea, Min, HideInInspector, CreateAssetMenu, DisallowMultipleComponent)
+// ones (Header, Tooltip, TextArea, Min, CreateAssetMenu, DisallowMultipleComponent)
 // are only declared.
 using System;
 
@@ -44,9 +44,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
-
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed class DisallowMultipleComponent : Attribute { }
 
@@ -55,7 +52,6 @@ namespace UnityEngine
     {
         public string menuName { get; set; }
         public string fileName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]

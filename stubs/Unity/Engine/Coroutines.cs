@@ -81,17 +81,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void Stop(Component owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in _running)
-            {
-                if (c._owner == owner && c._routine == routine)
-                {
-                    c._done = true;
-                }
-            }
-        }
-
         internal static void StopAll(Component owner)
         {
             foreach (Coroutine c in _running)

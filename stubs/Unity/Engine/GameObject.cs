@@ -215,18 +215,6 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = transform; t != null; t = t._parent)
-            {
-                if ((includeInactive || t._gameObject.activeInHierarchy) && t._gameObject.TryGetComponent(out T found))
-                {
-                    return found;
-                }
-            }
-            return default;
-        }
-
         /// <summary>OnDisable then OnDestroy through the hierarchy; then the whole hierarchy is gone.</summary>
         internal void DestroyHierarchy()
         {

@@ -20,17 +20,5 @@ namespace UnityEngine
             }
             return CoroutineRunner.Start(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine._owner == this)
-            {
-                routine._done = true;
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine) => CoroutineRunner.Stop(this, routine);
-
-        public void StopAllCoroutines() => CoroutineRunner.StopAll(this);
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine
             set { if (this is Component c && c._gameObject != null) c._gameObject._name = value; else _name = value; }
         }
 
-        public int GetInstanceID() => _id;
-
         internal Object ShallowCopy()
         {
             var copy = (Object)MemberwiseClone();

@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name => _data?.Name;
-        public bool isLoaded => _data != null && _data.Loaded;
     }
 
     internal sealed class SceneData

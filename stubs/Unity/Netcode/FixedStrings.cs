@@ -32,7 +32,6 @@ namespace Unity.Collections
         public static implicit operator FixedString32Bytes(string source) => new FixedString32Bytes(source);
 
         public int Length => Encoding.UTF8.GetByteCount(ToString());
-        public bool IsEmpty => string.IsNullOrEmpty(_text);
 
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString32Bytes other) => ToString() == other.ToString();
@@ -53,7 +52,6 @@ namespace Unity.Collections
         public static implicit operator FixedString128Bytes(string source) => new FixedString128Bytes(source);
 
         public int Length => Encoding.UTF8.GetByteCount(ToString());
-        public bool IsEmpty => string.IsNullOrEmpty(_text);
 
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString128Bytes other) => ToString() == other.ToString();
@@ -74,7 +72,6 @@ namespace Unity.Collections
         public static implicit operator FixedString512Bytes(string source) => new FixedString512Bytes(source);
 
         public int Length => Encoding.UTF8.GetByteCount(ToString());
-        public bool IsEmpty => string.IsNullOrEmpty(_text);
 
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString512Bytes other) => ToString() == other.ToString();

@@ -20,7 +20,6 @@ namespace Unity.Netcode
         public bool DestroyWithScene { get; set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => IsSpawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
 
         internal NetworkBehaviour[] Behaviours = new NetworkBehaviour[0];
 

@@ -51,11 +51,6 @@ namespace UnityEngine
                 return _all.Find(c => c.isActiveAndEnabled && c.CompareTag("MainCamera")) ?? _all.Find(c => c.isActiveAndEnabled);
             }
         }
-
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
     }
 
     public class ReflectionProbe : Behaviour

@@ -33,39 +33,21 @@ namespace UnityEngine
         static readonly int BaseColor = Shader.PropertyToID("_BaseColor");
         static readonly int BaseMap = Shader.PropertyToID("_BaseMap");
         readonly Dictionary<int, object> _values;
-        readonly HashSet<string> _keywords;
 
         public Material(Shader shader)
         {
             this.shader = shader;
             _values = new Dictionary<int, object>();
-            _keywords = new HashSet<string>();
-        }
-
-        public Material(Material source)
-        {
-            name = source.name;
-            shader = source.shader;
-            renderQueue = source.renderQueue;
-            _values = new Dictionary<int, object>(source._values);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor(BaseColor); set => SetColor(BaseColor, value); }
         public Texture mainTexture { get => Get<Texture>(BaseMap, null); set => _values[BaseMap] = value; }
 
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => Get(nameID, Color.white);
-        public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
         public Vector4 GetVector(int nameID) => Get(nameID, default(Vector4));
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
 
         T Get<T>(int id, T fallback) => _values.TryGetValue(id, out object v) && v is T t ? t : fallback;
     }
@@ -74,7 +56,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> Values = new Dictionary<int, object>();
 
-        public bool isEmpty => Values.Count == 0;
         public void Clear() => Values.Clear();
         public void SetColor(int nameID, Color value) => Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);

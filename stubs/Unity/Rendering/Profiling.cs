@@ -30,8 +30,6 @@ namespace Unity.Profiling
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1,
             ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => new ProfilerRecorder { _statName = statName };
 
-        public bool Valid => _statName != null;
-
         public long LastValue => _statName switch
         {
             "GC Used Memory" => GC.GetTotalMemory(false),

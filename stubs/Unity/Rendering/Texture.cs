@@ -66,9 +66,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) =>
-            x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default;
-
         /// <summary>Uploading to a GPU is not done here; the pixels are already kept.</summary>
         public void Apply() { }
     }

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
 
         /// <summary>No-op: there is no layout or mesh to bring up to date.</summary>
         public static void ForceUpdateCanvases() { }

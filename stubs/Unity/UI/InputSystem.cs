@@ -13,13 +13,10 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null) { }
 
-        public bool triggered => false;
-
         public void Enable() { }
         public void Disable() { }
         public bool IsPressed() => false;
         public bool WasPressedThisFrame() => false;
-        public bool WasReleasedThisFrame() => false;
         public TValue ReadValue<TValue>() where TValue : struct => default;
 
         public void AddBinding(string path, string interactions = null, string processors = null, string groups = null) { }
@@ -67,7 +64,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => false;
         public bool wasPressedThisFrame => false;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class Vector2Control : InputControl<Vector2> { }

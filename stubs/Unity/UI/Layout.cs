@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     /// <summary>Sizes a layout group would read; -1 means unset.</summary>
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
@@ -30,8 +29,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }

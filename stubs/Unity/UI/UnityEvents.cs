@@ -16,11 +16,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         private protected readonly List<Delegate> _calls = new List<Delegate>();
-
-        public void RemoveAllListeners() => _calls.Clear();
-
-        /// <summary>Removes every registration of the listener.</summary>
-        private protected void Remove(Delegate call) => _calls.RemoveAll(c => c.Equals(call));
     }
 
     public class UnityEvent : UnityEventBase
@@ -28,9 +23,6 @@ namespace UnityEngine.Events
         [OverloadResolutionPriority(1)]
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void AddListener(Action call) => _calls.Add(call);
-        [OverloadResolutionPriority(1)]
-        public void RemoveListener(UnityAction call) => Remove(call);
-        public void RemoveListener(Action call) => Remove(call);
 
         /// <summary>Runs a snapshot of the listeners, so a listener may add or remove listeners.</summary>
         public void Invoke()
@@ -47,9 +39,6 @@ namespace UnityEngine.Events
         [OverloadResolutionPriority(1)]
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
         public void AddListener(Action<T0> call) => _calls.Add(call);
-        [OverloadResolutionPriority(1)]
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void RemoveListener(Action<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {
