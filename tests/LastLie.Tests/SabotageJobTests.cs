@@ -18,14 +18,40 @@ namespace LastLie.Tests
     {
         public SabotageJobTests() => Boot();
 
-        [Fact]
-        public void The_liar_cuts_the_lights_fixed_at_the_breaker_locks_a_door_rigs_a_station_and_blacks_out_each_once_per_cooldown()
+        /// <summary>Runs a body with this process's player named Liar and started with -forceliar Liar.</summary>
+        static void AsLiar(System.Action body)
         {
             var args = typeof(CommandLineArgs).GetField("_args", BindingFlags.NonPublic | BindingFlags.Static);
             var conn = ConnectionService.Instance;
             conn.NameOverride = "Liar";
             args.SetValue(null, new[] { "game", "-forceliar", "Liar" });
             try
+            {
+                body();
+            }
+            finally
+            {
+                args.SetValue(null, null);
+                conn.NameOverride = null;
+            }
+        }
+
+        [Fact]
+        public void Citizens_finishing_every_task_call_the_meeting()
+        {
+            AsLiar(() =>
+            {
+                using var r = new Round(tune: c => c.tasksPerPlayer = 1);
+                Assert.True(RunUntil(() => r.S.Match.Current == MatchPhase.Discussion, 90f));
+                Assert.Equal(1f, r.S.Tasks.Progress01);
+                Assert.StartsWith("All tasks complete", r.S.Match.PhaseMessage.Value.ToString());
+            });
+        }
+
+        [Fact]
+        public void The_liar_cuts_the_lights_fixed_at_the_breaker_locks_a_door_rigs_a_station_and_blacks_out_each_once_per_cooldown()
+        {
+            AsLiar(() =>
             {
                 using var r = new Round(tune: c => c.tasksPerPlayer = 6);   // the bots stay busy
                 var s = r.S;
@@ -96,12 +122,7 @@ namespace LastLie.Tests
                 sab.ServerResetCooldowns(me);
                 Use(SabotageType.Blackout);
                 Assert.True(sab.Blackout && Shows("BLACKOUT!"));
-            }
-            finally
-            {
-                args.SetValue(null, null);
-                conn.NameOverride = null;
-            }
+            });
         }
     }
 }
