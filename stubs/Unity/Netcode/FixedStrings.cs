@@ -31,8 +31,6 @@ namespace Unity.Collections
 
         public static implicit operator FixedString32Bytes(string source) => new FixedString32Bytes(source);
 
-        public int Length => Encoding.UTF8.GetByteCount(ToString());
-
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString32Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString32Bytes other && Equals(other);
@@ -51,8 +49,6 @@ namespace Unity.Collections
 
         public static implicit operator FixedString128Bytes(string source) => new FixedString128Bytes(source);
 
-        public int Length => Encoding.UTF8.GetByteCount(ToString());
-
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString128Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString128Bytes other && Equals(other);
@@ -70,8 +66,6 @@ namespace Unity.Collections
         public FixedString512Bytes(string source) { _text = FixedText.Fit(source, 509); }
 
         public static implicit operator FixedString512Bytes(string source) => new FixedString512Bytes(source);
-
-        public int Length => Encoding.UTF8.GetByteCount(ToString());
 
         public override string ToString() => _text ?? string.Empty;
         public bool Equals(FixedString512Bytes other) => ToString() == other.ToString();
