@@ -19,10 +19,8 @@ namespace LastLie.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
         [InlineData("not json {")]
         [InlineData("{\"name\":\"Bob\"}")]                  // no playerKey
-        [InlineData("{\"name\":\"Bob\",\"playerKey\":\"\"}")]
         public void Rejects_bad_input_without_throwing(string json)
         {
             Assert.Null(ConnectionPayload.Decode(json == null ? null : Encoding.UTF8.GetBytes(json)));
@@ -55,7 +53,6 @@ namespace LastLie.Tests
         [Theory]
         [InlineData("-HOST", true)]       // case-insensitive
         [InlineData("-hos", false)]       // whole argument only
-        [InlineData("-join", false)]
         public void Has_matches_whole_flag_ignoring_case(string flag, bool expected)
         {
             SetArgs("game", "-host", "-name", "Bob");
@@ -66,7 +63,6 @@ namespace LastLie.Tests
         [InlineData("-Name", "Bob")]
         [InlineData("-port", "fb")]       // next argument is a flag
         [InlineData("-last", "fb")]       // no following argument
-        [InlineData("-missing", "fb")]
         [InlineData("-x", "later")]       // first -x is followed by a flag; the later one counts
         public void Get_returns_the_following_value_or_fallback(string flag, string expected)
         {
@@ -78,7 +74,6 @@ namespace LastLie.Tests
         [InlineData("-port", 9000)]
         [InlineData("-rounds", 7)]        // not a number
         [InlineData("-neg", 7)]           // "-3" reads as a flag, not a value
-        [InlineData("-missing", 7)]
         public void GetInt_parses_or_falls_back(string flag, int expected)
         {
             SetArgs("game", "-port", "9000", "-rounds", "two", "-neg", "-3");

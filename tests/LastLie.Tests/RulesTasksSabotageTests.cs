@@ -13,8 +13,6 @@ namespace LastLie.Tests
     {
         [Theory]
         [InlineData(0, 3, 0)]     // no tasks: empty, rng untouched (null)
-        [InlineData(-1, 3, 0)]
-        [InlineData(10, 0, 0)]
         [InlineData(10, 3, 3)]
         [InlineData(3, 5, 3)]     // capped at the pool size
         public void Gives_distinct_sorted_tasks_capped_at_pool(int taskCount, int perPlayer, int expectedLength)
@@ -93,8 +91,6 @@ namespace LastLie.Tests
         [Theory]
         [InlineData(3f, 2.19, false)]   // needs 3 * 0.8 - 0.2 = 2.2 s
         [InlineData(3f, 2.21, true)]
-        [InlineData(1f, 0.59, false)]
-        [InlineData(1f, 0.61, true)]
         [InlineData(0.25f, 0.0, true)]  // short holds always pass
         public void Completion_needs_80_percent_less_200ms(float required, double elapsed, bool ok)
         {

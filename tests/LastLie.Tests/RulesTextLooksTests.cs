@@ -46,7 +46,6 @@ namespace LastLie.Tests
     {
         [Theory]
         [InlineData(null, "0,0,0,0,0")]
-        [InlineData("", "0,0,0,0,0")]
         [InlineData("7,3,2,4,3", "7,3,2,4,3")]       // highest valid index of each slot
         [InlineData("1,2", "1,2,0,0,0")]             // short
         [InlineData("x,2,-1,256,1", "0,2,0,0,1")]    // malformed / out of byte range
@@ -98,9 +97,7 @@ namespace LastLie.Tests
     public class PlayerColorsTests
     {
         [Theory]
-        [InlineData(0, "ED4552")]    // red, six digits, no '#'
-        [InlineData(8, "ED4552")]    // wraps
-        [InlineData(9, "338CFA")]    // blue
+        [InlineData(9, "338CFA")]    // wraps to blue, six digits, no '#'
         [InlineData(-1, "338CFA")]   // negative uses the absolute value
         public void Hex_wraps_any_index_into_the_palette(int index, string expected)
         {

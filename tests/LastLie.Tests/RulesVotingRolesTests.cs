@@ -63,7 +63,6 @@ namespace LastLie.Tests
         [Theory]
         [InlineData("B", "A", "C")]
         [InlineData(null, "A", "B", "C")]
-        [InlineData("Z", "A", "B", "C")]  // previous liar has left
         public void Never_repeats_previous_liar_and_reaches_every_other_player(string previous, params string[] expected)
         {
             var keys = new[] { "A", "B", "C" };

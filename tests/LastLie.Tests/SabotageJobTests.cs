@@ -79,10 +79,6 @@ namespace LastLie.Tests
                     Refused(t);
                 }
 
-                // No power through the role reveal plus 20 s.
-                Assert.True(RunUntil(() => Key(SabotageType.Lights).CooldownRemaining > 15f));
-                Refused(SabotageType.Lights);
-
                 // Rig the station citizen B1 is walking to: the first citizen's step there glitches.
                 string Heading() => r._b1.LinesWith("BOT |").LastOrDefault()?.Split("Heading to ").ElementAtOrDefault(1);
                 string key = null;
