@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Application: a player that is always playing, never the editor; batch mode
-// comes from "-batchmode" on the command line (the player may also set it); Quit() ends the frame loop.
+// comes from "-batchmode" on the command line; Quit() ends the frame loop.
 using System;
 using System.IO;
 using System.Reflection;
@@ -11,7 +11,7 @@ namespace UnityEngine
         internal static Assembly _game;
         internal static bool _quitRequested;
 
-        public static bool isBatchMode { get; set; } =
+        public static bool isBatchMode { get; } =
             Array.Exists(Environment.GetCommandLineArgs(), a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
 
         public static bool isPlaying => true;

@@ -17,15 +17,14 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; internal set; }
         public bool IsPlayerObject { get; internal set; }
-        public bool DestroyWithScene { get; set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => IsSpawned && NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
         internal NetworkBehaviour[] Behaviours = new NetworkBehaviour[0];
 
-        public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
+        public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false);
 
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true, destroyWithScene);
+        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true);
 
         public void Despawn(bool destroy = true)
         {
@@ -33,13 +32,13 @@ namespace Unity.Netcode
             NetworkManager.SpawnManager.Despawn(this, destroy);
         }
 
-        void SpawnInternal(ulong ownerClientId, bool playerObject, bool destroyWithScene)
+        void SpawnInternal(ulong ownerClientId, bool playerObject)
         {
             if (NetworkManager == null || !NetworkManager.IsListening)
                 throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
             if (!NetworkManager.IsServer) throw new InvalidOperationException("Only server can spawn NetworkObjects");
             if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
-            NetworkManager.SpawnManager.Spawn(this, ownerClientId, playerObject, destroyWithScene);
+            NetworkManager.SpawnManager.Spawn(this, ownerClientId, playerObject);
         }
 
         // Destroyed while spawned (scene change, Destroy): despawn first, as Netcode does.
@@ -59,9 +58,9 @@ namespace Unity.Netcode
         internal NetworkSpawnManager(NetworkManager manager) { _manager = manager; }
 
         /// <summary>Server: spawns here, then on every client (with the variables' values).</summary>
-        internal void Spawn(NetworkObject obj, ulong ownerClientId, bool playerObject, bool destroyWithScene)
+        internal void Spawn(NetworkObject obj, ulong ownerClientId, bool playerObject)
         {
-            Register(obj, _nextId++, ownerClientId, playerObject, destroyWithScene);
+            Register(obj, _nextId++, ownerClientId, playerObject);
             _manager.SendToClients(SpawnMessage(obj));
             foreach (var behaviour in obj.Behaviours)
                 foreach (var variable in behaviour.NetworkVariableFields) variable.IsDirty = false;
@@ -77,7 +76,6 @@ namespace Unity.Netcode
             w.Write(obj.NetworkObjectId);
             w.Write(obj.OwnerClientId);
             w.Write(obj.IsPlayerObject);
-            w.Write(obj.DestroyWithScene);
             NetCodec.Write(w, obj.transform.position);
             NetCodec.Write(w, obj.transform.rotation);
             foreach (var behaviour in obj.Behaviours)
@@ -91,24 +89,23 @@ namespace Unity.Netcode
         {
             uint prefab = r.ReadUInt32();
             ulong id = r.ReadUInt64(), owner = r.ReadUInt64();
-            bool playerObject = r.ReadBoolean(), destroyWithScene = r.ReadBoolean();
+            bool playerObject = r.ReadBoolean();
             var position = NetCodec.Read<Vector3>(r);
             var rotation = NetCodec.Read<Quaternion>(r);
             var prefabs = _manager.NetworkConfig.Prefabs.Prefabs;
             if (prefab == 0 || prefab > prefabs.Count || SpawnedObjects.ContainsKey(id)) return;
             var obj = UnityEngine.Object.Instantiate(prefabs[(int)prefab - 1].Prefab, position, rotation).GetComponent<NetworkObject>();
-            Register(obj, id, owner, playerObject, destroyWithScene);
+            Register(obj, id, owner, playerObject);
             foreach (var behaviour in obj.Behaviours)
                 foreach (var variable in behaviour.NetworkVariableFields) variable.ReadValue(r, notify: false);
             NotifySpawned(obj);
         }
 
-        void Register(NetworkObject obj, ulong id, ulong ownerClientId, bool playerObject, bool destroyWithScene)
+        void Register(NetworkObject obj, ulong id, ulong ownerClientId, bool playerObject)
         {
             obj.NetworkObjectId = id;
             obj.OwnerClientId = ownerClientId;
             obj.IsPlayerObject = playerObject;
-            obj.DestroyWithScene = destroyWithScene;
             obj.IsSpawned = true;
             SpawnedObjects[id] = obj;
             if (playerObject && _manager.ConnectedClients.TryGetValue(ownerClientId, out var client)) client.PlayerObject = obj;

@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
             string interactions = null, string processors = null, string expectedControlType = null) { }
 
         public void Enable() { }
-        public void Disable() { }
         public bool IsPressed() => false;
         public bool WasPressedThisFrame() => false;
         public TValue ReadValue<TValue>() where TValue : struct => default;

@@ -12,8 +12,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
 
         /// <summary>
-        /// Interactable, and no enabled CanvasGroup above it (up to one that ignores its parents)
-        /// has interaction turned off.
+        /// Interactable, and no enabled CanvasGroup above it has interaction turned off.
         /// </summary>
         public virtual bool IsInteractable()
         {
@@ -23,7 +22,6 @@ namespace UnityEngine.UI
                 var group = t.GetComponent<CanvasGroup>();
                 if (group == null || !group.enabled) continue;
                 if (!group.interactable) return false;
-                if (group.ignoreParentGroups) break;
             }
             return true;
         }
@@ -59,7 +57,6 @@ namespace UnityEngine.UI
 
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
-        public bool wholeNumbers { get; set; }
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
         /// <summary>Changing a bound clamps the value into the new range (reporting a change).</summary>
@@ -69,11 +66,10 @@ namespace UnityEngine.UI
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
-        /// <summary>Clamps (and rounds, for whole numbers); onValueChanged only for a real change.</summary>
+        /// <summary>Clamps; onValueChanged only for a real change.</summary>
         private void Set(float input, bool sendCallback)
         {
             float v = Mathf.Clamp(input, _min, _max);
-            if (wholeNumbers) v = Mathf.Round(v);
             if (v == _value) return;
             _value = v;
             if (sendCallback) onValueChanged.Invoke(v);

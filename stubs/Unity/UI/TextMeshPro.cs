@@ -103,10 +103,9 @@ namespace TMPro
         public RectTransform textViewport { get; set; }
         public int characterLimit { get; set; }
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
-        /// <summary>True from ActivateInputField until DeactivateInputField (or deselect, or disable).</summary>
+        /// <summary>True from ActivateInputField until deselect or disable.</summary>
         public bool isFocused => _focused;
 
         /// <summary>
@@ -134,14 +133,6 @@ namespace TMPro
             if (IsActive() && IsInteractable()) _focused = true;
         }
 
-        /// <summary>Ends editing; a focused field reports its text through onEndEdit.</summary>
-        public void DeactivateInputField(bool clearSelection = false)
-        {
-            if (!_focused) return;
-            _focused = false;
-            onEndEdit.Invoke(_text);
-        }
-
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);
@@ -150,13 +141,13 @@ namespace TMPro
 
         public override void OnDeselect(BaseEventData eventData)
         {
-            DeactivateInputField();
+            _focused = false;
             base.OnDeselect(eventData);
         }
 
         protected override void OnDisable()
         {
-            DeactivateInputField();
+            _focused = false;
             base.OnDisable();
         }
     }
