@@ -118,7 +118,7 @@ namespace LastLie.Art
             if (_wPose > 0f)
             {
                 Pose3 o = p;
-                // While fading out to None, the last pose keeps driving the overlay so Victory
+                // While fading out to Normal, the last pose keeps driving the overlay so Victory
                 // does not switch to the slump shape mid-fade.
                 if (Pose == CharacterPose.Victory || (_lastPose == CharacterPose.Victory && Pose == CharacterPose.Normal))
                 {
