@@ -102,8 +102,10 @@ namespace LastLie.Gameplay
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        void LineRpc(FixedString32Bytes sender, byte color, FixedString512Bytes text, bool system)
+        void LineRpc(FixedString32Bytes sender, byte color, FixedString512Bytes text, bool system, RpcParams rpcParams = default)
         {
+            // Only the server speaks on this channel; a line a client sent itself is dropped.
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             var line = new ChatLine { Sender = sender.ToString(), Color = color, Text = text.ToString(), System = system };
             History.Add(line);
             // Oldest lines drop first, keeping at most 60.

@@ -11,11 +11,19 @@ namespace LastLie.Gameplay
         /// private.
         /// </summary>
         [Rpc(SendTo.SpecifiedInParams)]
-        void ToastRpc(string message, ToastStyle style, RpcParams rpcParams) => Toast?.Invoke(message, style);
+        void ToastRpc(string message, ToastStyle style, RpcParams rpcParams)
+        {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+            Toast?.Invoke(message, style);
+        }
 
         /// <summary>Runs on every client, the host included.</summary>
         [Rpc(SendTo.ClientsAndHost)]
-        void ToastAllRpc(string message, ToastStyle style) => Toast?.Invoke(message, style);
+        void ToastAllRpc(string message, ToastStyle style, RpcParams rpcParams = default)
+        {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
+            Toast?.Invoke(message, style);
+        }
 
         [Rpc(SendTo.Server)]
         void SetAppearanceRpc(Appearance appearance, RpcParams rpcParams = default)

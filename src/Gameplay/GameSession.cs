@@ -357,8 +357,9 @@ namespace LastLie.Gameplay
         /// Goes only to clients. The host sets no disconnect reason for itself.
         /// </summary>
         [Rpc(SendTo.NotServer)]
-        void HostClosingRpc()
+        void HostClosingRpc(RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             if (ConnectionService.Instance != null)
                 ConnectionService.Instance.PendingDisconnectReason = "The host closed the room.";
         }

@@ -10,8 +10,10 @@ namespace LastLie.Players
         /// player plays the emote.
         /// </summary>
         [Rpc(SendTo.ClientsAndHost)]
-        private void EmoteRpc(Emote emote)
+        private void EmoteRpc(Emote emote, RpcParams rpcParams = default)
         {
+            // Only the owner plays emotes on its own character.
+            if (rpcParams.Receive.SenderClientId != OwnerClientId) return;
             EmotePlayed?.Invoke(emote);
         }
     }

@@ -230,8 +230,9 @@ namespace LastLie.Players
         }
 
         [Rpc(SendTo.Owner)]
-        public void TeleportRpc(Vector3 position, float yaw)
+        public void TeleportRpc(Vector3 position, float yaw, RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             SetPositionLocal(position, yaw);
         }
 

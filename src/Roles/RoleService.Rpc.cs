@@ -11,6 +11,7 @@ namespace LastLie.Roles
         [Rpc(SendTo.SpecifiedInParams)]
         private void AssignRoleRpc(RoleType role, RpcParams rpcParams)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             LocalRole = role;
             LocalRoleChanged?.Invoke(role);
         }

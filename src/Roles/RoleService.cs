@@ -103,8 +103,9 @@ namespace LastLie.Roles
         // ---------- RPCs ----------
 
         [Rpc(SendTo.ClientsAndHost)]
-        private void ClearRoleRpc()
+        private void ClearRoleRpc(RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             // Skips the event when the role is already cleared, so listeners are not notified
             // twice.
             if (LocalRole == RoleType.None) return;

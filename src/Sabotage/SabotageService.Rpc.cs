@@ -52,8 +52,9 @@ namespace LastLie.Sabotage
 
         /// <summary>Runs on every peer, the host included, so everyone hears the alarm.</summary>
         [Rpc(SendTo.ClientsAndHost)]
-        private void AnnounceRpc(SabotageType type)
+        private void AnnounceRpc(SabotageType type, RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             Announced?.Invoke(type);
         }
     }

@@ -228,6 +228,7 @@ namespace LastLie.Sabotage
         [Rpc(SendTo.SpecifiedInParams)]
         private void CooldownsRpc(double[] readyAt, RpcParams rpcParams)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             // Copies only the overlapping length, so a shorter or longer array never indexes past
             // either end.
             for (var i = 0; i < readyAt.Length && i < LocalReadyAt.Length; i++) LocalReadyAt[i] = readyAt[i];

@@ -9,6 +9,7 @@ namespace LastLie.Tasks
         [Rpc(SendTo.SpecifiedInParams)]
         private void StepFeedbackRpc(FixedString32Bytes key, StepResult result, int coins, RpcParams rpcParams)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             LocalStepFeedback?.Invoke(key.ToString(), result, coins);
         }
     }

@@ -293,6 +293,7 @@ namespace LastLie.Tasks
         [Rpc(SendTo.SpecifiedInParams)]
         private void SyncTasksRpc(int[] tasks, int[] steps, RpcParams rpcParams)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             LocalTasks.Clear();
             // Stops at the shorter array, so a length mismatch cuts the list short instead of
             // throwing.
@@ -305,8 +306,9 @@ namespace LastLie.Tasks
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        private void ClearTasksRpc()
+        private void ClearTasksRpc(RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             LocalTasks.Clear();
             LocalTasksChanged?.Invoke();
         }

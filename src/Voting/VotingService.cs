@@ -258,14 +258,16 @@ namespace LastLie.Voting
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        private void VoteCastRpc()
+        private void VoteCastRpc(RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             VoteCast?.Invoke();
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        private void RevealRpc(ulong[] voters, ulong[] targets, int skipCount)
+        private void RevealRpc(ulong[] voters, ulong[] targets, int skipCount, RpcParams rpcParams = default)
         {
+            if (rpcParams.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             // This is kept so screens opened after the broadcast can still read the reveal.
             LastReveal = new VoteReveal { Voters = voters, Targets = targets, SkipCount = skipCount };
             VotesRevealed?.Invoke(LastReveal);

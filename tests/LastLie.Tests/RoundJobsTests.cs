@@ -309,7 +309,7 @@ namespace LastLie.Tests
             Emote played = default;
             Me.EmotePlayed += e => played = e;
             typeof(PlayerController).GetMethod("EmoteRpc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(Me, new object[] { (Emote)1 });   // what an emote key sends
+                .Invoke(Me, new object[] { (Emote)1, default(Unity.Netcode.RpcParams) });   // what an emote key sends
             Assert.True(RunUntil(() => played == (Emote)1));
 
             var cam = CameraFollow.Instance.transform;
