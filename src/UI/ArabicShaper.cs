@@ -122,9 +122,9 @@ namespace LastLie.UI
 				}
 
 				int nextIdx = NextLetterIndex(s, i);
-				// The next letter must be in the table, and this letter must join forward, for a
-				// link to the left.
-				bool joinNext = nextIdx >= 0 && Forms.ContainsKey(s[nextIdx]) && JoinsForward(c);
+				// The next letter must be in the table and not a lone hamza, which joins to nothing,
+				// and this letter must join forward, for a link to the left.
+				bool joinNext = nextIdx >= 0 && Forms.ContainsKey(s[nextIdx]) && s[nextIdx] != 'ء' && JoinsForward(c);
 				var f = Forms[c];
 				char form = joinPrev && joinNext ? f.medial
 					: joinPrev ? f.final
@@ -175,6 +175,16 @@ namespace LastLie.UI
 				// Reverses only up to the last Arabic character, so spaces after the run stay
 				// where they are.
 				System.Array.Reverse(a, start, end - start + 1);
+				// Reversal put each mark before its letter and turned numbers around: each mark
+				// cluster and each run of Arabic-Indic digits is turned back.
+				for (int j = start; j <= end; j++)
+				{
+					int k = j;
+					if (char.IsDigit(a[j])) while (k < end && char.IsDigit(a[k + 1])) k++;
+					else while (k < end && IsDiacritic(a[k])) k++;
+					System.Array.Reverse(a, j, k - j + 1);
+					j = k;
+				}
 				i = end + 1;
 			}
 			return new string(a);

@@ -77,6 +77,11 @@ namespace LastLie.Tests
                 Assert.Equal("سارة", tag.text);
                 // Drawn in the joined presentation forms, not as the stored letters.
                 Assert.All(tag.textPreprocessor.PreprocessText(tag.text), c => Assert.InRange(c, '\uFE70', '\uFEFF'));
+                // A letter before a hamza ends its word; a vowel mark stays after its letter; a
+                // number in Arabic-Indic digits still reads left to right.
+                Assert.Equal("\uFE80\uFEF2\uFEB7", tag.textPreprocessor.PreprocessText("شيء"));
+                Assert.Equal("\uFEE6\uFEE3\u064E", tag.textPreprocessor.PreprocessText("مَن"));
+                Assert.Equal("\u0661\u0662 \uFEE2\uFED7\uFEAD", tag.textPreprocessor.PreprocessText("رقم ١٢"));
             }
             finally
             {
