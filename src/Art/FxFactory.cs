@@ -25,7 +25,7 @@ namespace LastLie.Art
             emission.rateOverTime = 0f;
             // Emission comes only from bursts: one burst of 6–14 particles every 1.7 s, with no
             // continuous rate.
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, new ParticleSystem.MinMaxCurve(6f, 14f), 1, 1.7f) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, new ParticleSystem.MinMaxCurve(6f, 14f), 0, 1.7f) });
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Cone;
             shape.angle = 35f;

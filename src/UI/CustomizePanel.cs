@@ -92,7 +92,7 @@ namespace LastLie.UI
 			AudioManager.Play(Sfx.Hover, 0f);
 			// The local copy is always updated so the choice holds before joining; the session is
 			// asked only once spawned.
-			ConnectionService.Instance.LocalLook = look;
+			if (ConnectionService.Instance != null) ConnectionService.Instance.LocalLook = look;
 			var session = GameSession.Instance;
 			if (session != null && session.IsSpawned) session.RequestAppearance(look);
 		}
