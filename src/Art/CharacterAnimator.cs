@@ -66,7 +66,7 @@ namespace LastLie.Art
             // A newly set pose restarts its fade from zero so it eases in instead of inheriting
             // the previous pose's weight.
             if (Pose != _lastPose && Pose != CharacterPose.Normal) _wPose = 0;
-            _lastPose = Pose;
+            if (Pose != CharacterPose.Normal) _lastPose = Pose;
             _wPose = Mathf.MoveTowards(_wPose, Pose != CharacterPose.Normal ? 1 : 0, dt * ease);
             bool emoting = _emote != Emote.None && Time.time < _emoteEnd;
             _wEmote = Mathf.MoveTowards(_wEmote, emoting ? 1 : 0, dt * 6);

@@ -43,6 +43,7 @@ namespace LastLie.Map
             // Kept sorted by doorId so All has a stable order whatever the enable order.
             _all.Sort((a, b) => a.doorId.CompareTo(b.doorId));
             // Doors start unlocked visually; Update then locks them if the sabotage state says so.
+            _locked = false;
             Apply(false);
             ApplyLeaves();
             ApplyLights();

@@ -154,9 +154,9 @@ namespace LastLie.Map
             {
                 float ang = 45 + i * 90f;
                 var dir = Quaternion.Euler(0, ang, 0);
-                // Bench yaw is the diagonal plus 90°, so each bench lies across its diagonal,
+                // Bench yaw is the diagonal plus 180°, so each bench lies across its diagonal,
                 // facing the centre.
-                Bench(hall, dir * new Vector3(0, 0, 4.9f), Quaternion.Euler(0, ang + 90, 0));
+                Bench(hall, dir * new Vector3(0, 0, 4.9f), Quaternion.Euler(0, ang + 180, 0));
                 // The 0.92 factor pulls the planter in from the 6.6 m diagonal so it stays off the
                 // corner walls (about 4.3 m on each axis).
                 Planter(hall, dir * new Vector3(0, 0, 6.6f) * 0.92f);
@@ -445,7 +445,7 @@ namespace LastLie.Map
             var spots = new[]
             {
                 new Vector3(-12, 0, 0), new Vector3(12, 0, 2.5f), new Vector3(-2.5f, 0, 10), new Vector3(1.5f, 0, -11),
-                new Vector3(-12.5f, 0, -8.0f), new Vector3(4.5f, 0, 4.5f)
+                new Vector3(-12.5f, 0, -8.0f), new Vector3(5.5f, 0, 2.5f)
             };
             for (int i = 0; i < spots.Length; i++)
             {

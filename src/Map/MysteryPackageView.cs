@@ -60,6 +60,7 @@ namespace LastLie.Map
             // The server-held position is followed every frame while active, so a package moved
             // between spots follows.
             transform.position = EventService.Instance.PackagePosition.Value;
+            if (visual == null) return;
             // Bobs 0.48 to 0.72 units above the anchor while spinning 60 degrees per second.
             visual.transform.localPosition = Vector3.up * (0.6f + Mathf.Sin(Time.time * 2.5f) * 0.12f);
             visual.transform.Rotate(0f, 60f * Time.deltaTime, 0f);

@@ -98,7 +98,7 @@ namespace LastLie.Networking
             // Fast, bounded connect: a dead address (wrong IP, host down) must fail in
             // seconds, not minutes, and the client must not retry the dead connection.
             _transport.ConnectTimeoutMS = 1000;
-            _transport.MaxConnectAttempts = 10;
+            _transport.MaxConnectAttempts = 1;
             _transport.DisconnectTimeoutMS = 10000;
             nm.ConnectionApprovalCallback = Approve;
             nm.OnClientConnectedCallback += OnClientConnected;

@@ -110,8 +110,10 @@ namespace LastLie.QA
                 _voteDelay = 1f + (float)_rng.NextDouble() * 2f;
                 // First liar sabotage comes 8 to 12 seconds into Gameplay.
                 _nextAction = 8f + (float)_rng.NextDouble() * 4f;
-                // A hold left over from the previous phase would otherwise keep interacting.
+                // A hold left over from the previous phase would otherwise keep interacting, and a
+                // controller switched off for walking would stay off.
                 ReleaseHold();
+                _cc.enabled = true;
             }
             _phaseTime += Time.deltaTime;
 

@@ -37,6 +37,8 @@ namespace LastLie.UI
 			// Enter submits through the same path as the button, so both share the empty-text and
 			// session checks.
 			w._input.onSubmit.AddListener(_ => w.SendCurrent());
+			// OnEnable ran before the history list existed, so the history is replayed now.
+			w.Rebuild();
 			return w;
 		}
 

@@ -206,8 +206,9 @@ namespace LastLie.UI.Screens
                 }
                 else
                 {
-                    // Dimmed to show the card cannot be clicked.
+                    // Dimmed to show the card cannot be clicked, and no longer selected.
                     card.color = UITheme.WithAlpha(UITheme.PanelLight, .5f);
+                    if (info.ClientId == _selected) _selected = ulong.MaxValue;
                 }
 
                 // Every card is stored, selectable or not, so the highlight pass covers all of
