@@ -27,7 +27,7 @@ namespace LastLie.Art
         /// </summary>
         public delegate Mesh MeshSource(string key, Func<Mesh> create);
 
-        static MeshSource _mesh;
+        static MeshSource _meshSource;
         static CharacterMaterials _m;
         static List<Renderer> _skin, _hair, _team, _sleeves, _hats;
 
@@ -40,7 +40,7 @@ namespace LastLie.Art
         /// </summary>
         public static CharacterRig Build(Transform root, CharacterMaterials mats, MeshSource meshSource)
         {
-            _mesh = meshSource;
+            _meshSource = meshSource;
             _m = mats;
             _skin = new List<Renderer>();
             _hair = new List<Renderer>();
@@ -430,7 +430,7 @@ namespace LastLie.Art
             // ("ear", "pocket", "string", "vestpanel", "pad", "hairside", "brow"). A key must
             // therefore always stand for one shape; two different builders under one key may both
             // end up drawing the first shape.
-            return _mesh(key, create);
+            return _meshSource(key, create);
         }
 
         static Transform Bone(Transform parent, string name, Vector3 localPos)

@@ -177,10 +177,8 @@ namespace LastLie.Gameplay
             if (Current != MatchPhase.Gameplay) { reason = "Meetings can only be called during the round."; return false; }
             if (!rec.CanAct) { reason = "You are not in this round."; return false; }
             if (rec.MeetingsLeft <= 0) { reason = "You already used your emergency meeting."; return false; }
-            // Despite its name this is the time elapsed since gameplay began, compared against the
-            // unlock delay.
-            var remaining = NetClock.Now - GameplayStartedAt.Value;
-            if (remaining < Config.emergencyMeetingUnlockDelay) { reason = "The emergency button is still charging."; return false; }
+            var elapsed = NetClock.Now - GameplayStartedAt.Value;
+            if (elapsed < Config.emergencyMeetingUnlockDelay) { reason = "The emergency button is still charging."; return false; }
             var button = EmergencyButton.Instance;
             // With no emergency button in the scene the range check is skipped and the meeting is
             // allowed anywhere.

@@ -47,10 +47,10 @@ namespace LastLie.Map
         public GameObject alarmLight;
         void Update()
         {
-            bool out_ = SabotageService.Instance != null && SabotageService.Instance.LightsOut;
+            bool lightsOut = SabotageService.Instance != null && SabotageService.Instance.LightsOut;
             // SetActive is called only when the state changes, to avoid redundant calls every
             // frame.
-            if (alarmLight != null && alarmLight.activeSelf != out_) alarmLight.SetActive(out_);
+            if (alarmLight != null && alarmLight.activeSelf != lightsOut) alarmLight.SetActive(lightsOut);
         }
     }
 }

@@ -347,8 +347,8 @@ namespace LastLie.Map
             }
 
             // charging station
-            var st2 = Station(room, "battery_2", "Battery", new Vector3(15f, 0, -3.6f));
-            ChargingDock(st2);
+            var station2 = Station(room, "battery_2", "Battery", new Vector3(15f, 0, -3.6f));
+            ChargingDock(station2);
 
             PointLight(room, new Vector3(14.5f, 1.8f, 0.5f), new Color(0.35f, 0.65f, 1f), range: 4f, intensity: 1.2f);
         }
@@ -375,8 +375,8 @@ namespace LastLie.Map
             Part(dropOff, "Light", RBox(new Vector3(1.0f, 0.05f, 0.05f), 0.015f), _m.Amber, new Vector3(0, 1.22f, -0.47f));
 
             // charging station
-            var bp = Station(room, "battery_3", "Battery", new Vector3(3.6f, 0, -9.6f));
-            ChargingDock(bp);
+            var station3 = Station(room, "battery_3", "Battery", new Vector3(3.6f, 0, -9.6f));
+            ChargingDock(station3);
 
             // work benches with tools
             Workbench(room, new Vector3(4.25f, 0, -12.4f), Quaternion.Euler(0, 90, 0));

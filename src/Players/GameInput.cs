@@ -70,11 +70,11 @@ namespace LastLie.Players
             }
 
             // emotes on separate keys (G H J)
-            var eKeys = new[] { "<Keyboard>/g", "<Keyboard>/h", "<Keyboard>/j" };
+            var emoteKeys = new[] { "<Keyboard>/g", "<Keyboard>/h", "<Keyboard>/j" };
             for (int i = 0; i < _emotes.Length; i++)
             {
                 _emotes[i] = new InputAction("Emote" + (i + 1), InputActionType.Button);
-                _emotes[i].AddBinding(eKeys[i]);
+                _emotes[i].AddBinding(emoteKeys[i]);
                 _emotes[i].Enable();
             }
 

@@ -107,7 +107,7 @@ namespace LastLie.Players
         /// Treated as alive when there is no session or no record for this owner, so lobby and
         /// offline play act as alive.
         /// </summary>
-        public bool InfoAlive
+        public bool IsAlive
         {
             get
             {
@@ -179,7 +179,7 @@ namespace LastLie.Players
 
             // Sabotages only fire in gameplay and while alive; sprint is handled above regardless
             // of phase.
-            if (phase != MatchPhase.Gameplay || !InfoAlive) { return; }
+            if (phase != MatchPhase.Gameplay || !IsAlive) { return; }
             for (int i = 1; i < Abilities.Count; i++)
             {
                 if (GameInput.AbilityPressed(i - 1))
@@ -210,7 +210,7 @@ namespace LastLie.Players
                 speed *= EventService.Instance.SpeedMultiplier.Value;
             }
             // Dead players move 20% faster.
-            if (!InfoAlive) { speed *= 1.2f; }
+            if (!IsAlive) { speed *= 1.2f; }
 
             // Velocity ramps by at most 45 units/s per second, so from rest to a walk of 4.5 takes
             // 0.1 s.

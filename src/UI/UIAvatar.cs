@@ -68,11 +68,11 @@ namespace LastLie.UI
             // indices.
             look = look.Sanitized();
             var tone = CosmeticCatalog.ToneColors[(int)look.Tone];
-            // Ring carries the player colour; face and hair come from the tone pair, Item1 for
-            // skin and Item2 for hair.
+            // Ring carries the player colour; face and hair come from the tone pair, skin for the
+            // face and the under-tone for hair.
             _ring.color = Utilities.PlayerColors.Get(colorIndex);
-            _face.color = tone.Item1;
-            _hair.color = tone.Item2;
+            _face.color = tone.skin;
+            _hair.color = tone.under;
             // Hair style silhouette: some styles enlarge the dark background behind the face.
             _hair.rectTransform.localScale = look.Hair == 3
                 ? new Vector3(1.08f, 1.15f, 1f)
@@ -81,7 +81,7 @@ namespace LastLie.UI
             _hat.gameObject.SetActive(hatOn);
             // Hat style 3 reuses the hair colour instead of a catalogue colour; style 0 means no
             // hat.
-            if (hatOn) _hat.color = look.Hat == 3 ? tone.Item2 : CosmeticCatalog.HatColors[(int)look.Hat];
+            if (hatOn) _hat.color = look.Hat == 3 ? tone.under : CosmeticCatalog.HatColors[(int)look.Hat];
             bool gl = look.Accessory == 1;
             _glassesL.gameObject.SetActive(gl);
             _glassesR.gameObject.SetActive(gl);

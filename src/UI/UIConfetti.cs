@@ -26,9 +26,9 @@ namespace LastLie.UI
 
         public void Burst(int count, params Color[] palette)
         {
-            // Full rect size despite the name; the factors 0.45 and 0.55 below are what keep
-            // spawns within and just above the centre-anchored area.
-            Vector2 half = _root.rect.size;
+            // The factors 0.45 and 0.55 below are what keep spawns within and just above the
+            // centre-anchored area.
+            Vector2 size = _root.rect.size;
             for (int i = 0; i < count; i++)
             {
                 Piece p;
@@ -56,7 +56,7 @@ namespace LastLie.UI
                 p.Rt.sizeDelta = new Vector2(Random.Range(8f, 14f), Random.Range(14f, 24f));
                 // Spawns above the top edge, up to 200 units higher, so pieces fall into view
                 // staggered.
-                p.Rt.anchoredPosition = new Vector2(Random.Range(-half.x * 0.45f, half.x * 0.45f), half.y * 0.55f + Random.Range(0f, 200f));
+                p.Rt.anchoredPosition = new Vector2(Random.Range(-size.x * 0.45f, size.x * 0.45f), size.y * 0.55f + Random.Range(0f, 200f));
                 p.Vel = new Vector2(Random.Range(-120f, 120f), Random.Range(-260f, -80f));
                 p.Spin = Random.Range(-360f, 360f);
                 p.Life = Random.Range(2.5f, 4f);

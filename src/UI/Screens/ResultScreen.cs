@@ -120,7 +120,7 @@ namespace LastLie.UI.Screens
                 _personal.text = won ? "VICTORY" : "DEFEAT";
                 _personal.color = won ? UITheme.Success : UITheme.Liar;
                 AudioManager.Play(won ? Sfx.Win : Sfx.Lose);
-                if (won) _confetti.Burst(120, UITheme.Accent, UITheme.Warning, UITheme.Text, PlayerColorsSafe(), UITheme.Success);
+                if (won) _confetti.Burst(120, UITheme.Accent, UITheme.Warning, UITheme.Text, RandomPlayerColor(), UITheme.Success);
             }
 
             UI.Run(UITween.Run(0.5f, t =>
@@ -167,7 +167,7 @@ namespace LastLie.UI.Screens
         /// <summary>
         /// Picks one of player colours 0 to 7 at random for the confetti mix.
         /// </summary>
-        static Color PlayerColorsSafe() => PlayerColors.Get(Random.Range(0, 8));
+        static Color RandomPlayerColor() => PlayerColors.Get(Random.Range(0, 8));
 
         void RefreshScores(GameSession s)
         {

@@ -123,8 +123,8 @@ namespace LastLie.UI.Screens
 
             // When there is no local player, the short-circuit means the out value is never read
             // and the user is treated as a spectator.
-            bool amAlive = s.TryGetLocal(out PlayerInfo me);
-            bool canVote = amAlive && me.IsAlive && !me.HasVoted && !_submitted;
+            bool hasLocal = s.TryGetLocal(out PlayerInfo me);
+            bool canVote = hasLocal && me.IsAlive && !me.HasVoted && !_submitted;
 
             // Confirm also needs a selection, but Skip does not.
             _confirm.interactable = canVote && _selected != ulong.MaxValue;
@@ -140,7 +140,7 @@ namespace LastLie.UI.Screens
                 if (p.HasVoted) voted++;
             }
 
-            _status.text = !amAlive || !me.IsAlive
+            _status.text = !hasLocal || !me.IsAlive
                 ? $"You are spectating.  {voted}/{alive} voted."
                 : me.HasVoted || _submitted
                     ? $"Vote locked in. Waiting… ({voted}/{alive})"
