@@ -13,7 +13,7 @@ namespace LastLie.Core
         /// <summary>
         /// Equals ulong.MaxValue, used as the "no client" marker.
         /// </summary>
-        public const ulong NoClient = 18446744073709551615UL;
+        public const ulong NoClient = ulong.MaxValue;
 
         /// <summary>
         /// PlayerPrefs keys; renaming one loses the value saved under it.

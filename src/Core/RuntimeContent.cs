@@ -46,11 +46,11 @@ namespace LastLie.Core
             db.sessionPrefab.AddComponent<GameSession>();
             SceneManager.sceneLoaded += (scene, _) =>
             {
-                if (scene.name == "MainMenu")
+                if (scene.name == GameConstants.MainMenuScene)
                 {
                     FillMenu();
                 }
-                else if (scene.name == "Game")
+                else if (scene.name == GameConstants.GameScene)
                 {
                     FillGame();
                 }

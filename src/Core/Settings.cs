@@ -37,7 +37,7 @@ namespace LastLie.Core
 
         private void Load()
         {
-            var json = PlayerPrefs.GetString("lastlie.settings", "");
+            var json = PlayerPrefs.GetString(GameConstants.PrefsSettings, "");
             try
             {
                 // Missing or unreadable saved JSON falls back to defaults instead of failing
@@ -53,7 +53,7 @@ namespace LastLie.Core
 
         public void Save()
         {
-            PlayerPrefs.SetString("lastlie.settings", JsonUtility.ToJson(Data));
+            PlayerPrefs.SetString(GameConstants.PrefsSettings, JsonUtility.ToJson(Data));
             PlayerPrefs.Save();
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LastLie.Core;
 using LastLie.Map;
 using LastLie.Sabotage;
 using LastLie.Players;
@@ -131,7 +132,7 @@ namespace LastLie.Gameplay
             // to the menu.
             if (nm == null || !nm.IsListening)
             {
-                SceneManager.LoadScene("MainMenu");
+                SceneManager.LoadScene(GameConstants.MainMenuScene);
                 return;
             }
             // Only the server spawns the session, and only when none exists yet, so there is never

@@ -35,7 +35,7 @@ namespace LastLie.Map
             }
         }
         public string Prompt => "Restore the lights";
-        public float HoldSeconds => 3f;
+        public float HoldSeconds => SabotageService.LightsFixSeconds;
         /// <summary>
         /// Begin and complete are separate requests, so the service can track a fix that is in
         /// progress.

@@ -616,7 +616,7 @@ namespace LastLie.Map
             var blocker = d.AddComponent<BoxCollider>();
             // 3 m wide like the opening, 4.8 m tall centred at WallHeight so it spans floor to
             // twice the wall height; disabled until the door shuts.
-            blocker.size = new Vector3(3f, 4.8f, 0.9f);
+            blocker.size = new Vector3(DoorWidth, 4.8f, 0.9f);
             blocker.center = Vector3.up * WallHeight;
             blocker.enabled = false;
             door.blocker = blocker;

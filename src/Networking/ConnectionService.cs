@@ -42,10 +42,10 @@ namespace LastLie.Networking
         Appearance? _lookOverride;
         public string PlayerName
         {
-            get => string.IsNullOrEmpty(NameOverride) ? PlayerPrefs.GetString("lastlie.name", "") : NameOverride;
+            get => string.IsNullOrEmpty(NameOverride) ? PlayerPrefs.GetString(GameConstants.PrefsPlayerName, "") : NameOverride;
             set
             {
-                PlayerPrefs.SetString("lastlie.name", TextUtil.SanitizeName(value));
+                PlayerPrefs.SetString(GameConstants.PrefsPlayerName, TextUtil.SanitizeName(value));
                 PlayerPrefs.Save();
             }
         }
@@ -110,11 +110,11 @@ namespace LastLie.Networking
             PlayerKey = CommandLineArgs.Get("-playerkey");
             if (string.IsNullOrEmpty(PlayerKey))
             {
-                PlayerKey = PlayerPrefs.GetString("lastlie.key", "");
+                PlayerKey = PlayerPrefs.GetString(GameConstants.PrefsPlayerKey, "");
                 if (string.IsNullOrEmpty(PlayerKey))
                 {
                     PlayerKey = Guid.NewGuid().ToString("N");
-                    PlayerPrefs.SetString("lastlie.key", PlayerKey);
+                    PlayerPrefs.SetString(GameConstants.PrefsPlayerKey, PlayerKey);
                     PlayerPrefs.Save();
                 }
             }
@@ -154,7 +154,7 @@ namespace LastLie.Networking
             return true;
         }
 
-        ushort _lastPort = 7777;
+        ushort _lastPort = GameConstants.DefaultPort;
 
         public void JoinDirect(string address, ushort port)
         {
@@ -333,13 +333,13 @@ namespace LastLie.Networking
         void LoadGameScene()
         {
             // Host drives the scene load over the network; every client follows.
-            _nm.SceneManager.LoadScene("Game", LoadSceneMode.Single);
+            _nm.SceneManager.LoadScene(GameConstants.GameScene, LoadSceneMode.Single);
         }
 
         static void ReturnToMenu()
         {
-            if (SceneManager.GetActiveScene().name != "MainMenu")
-                SceneManager.LoadScene("MainMenu");
+            if (SceneManager.GetActiveScene().name != GameConstants.MainMenuScene)
+                SceneManager.LoadScene(GameConstants.MainMenuScene);
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace LastLie.QA
             conn.UseSessionLook(Art.Appearance.Random(new System.Random((name ?? "x").GetHashCode())));
             // Short real-time pause before connecting.
             yield return new WaitForSecondsRealtime(0.5f);
-            ushort port = (ushort)CommandLineArgs.GetInt("-port", 7777);
+            ushort port = (ushort)CommandLineArgs.GetInt("-port", GameConstants.DefaultPort);
             if (CommandLineArgs.Has("-hostrelay"))
             {
                 conn.HostRelay();

@@ -96,7 +96,7 @@ namespace LastLie.UI
 
 			// Keeps at most 60 lines; the oldest go first. DestroyImmediate makes childCount drop
 			// within the loop, which a deferred Destroy would not.
-			while (_content.childCount > 60)
+			while (_content.childCount > ChatService.MaxHistory)
 				Object.DestroyImmediate(_content.GetChild(0).gameObject);
 		}
 

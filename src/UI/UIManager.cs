@@ -1,4 +1,5 @@
 using LastLie.Audio;
+using LastLie.Core;
 using LastLie.Data;
 using LastLie.Events;
 using LastLie.Gameplay;
@@ -205,7 +206,7 @@ namespace LastLie.UI
         private void Update()
         {
             // The scene name must match exactly; any other scene counts as the menu side.
-            bool inGame = SceneManager.GetActiveScene().name == "Game";
+            bool inGame = SceneManager.GetActiveScene().name == GameConstants.GameScene;
             SetMain(ResolveMainScreen(inGame));
 
             if (!inGame && Pause.Visible) Pause.Hide(); // pause exists only inside a match

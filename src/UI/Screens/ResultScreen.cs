@@ -167,7 +167,7 @@ namespace LastLie.UI.Screens
         /// <summary>
         /// Picks one of player colours 0 to 7 at random for the confetti mix.
         /// </summary>
-        static Color RandomPlayerColor() => PlayerColors.Get(Random.Range(0, 8));
+        static Color RandomPlayerColor() => PlayerColors.Get(Random.Range(0, PlayerColors.Palette.Length));
 
         void RefreshScores(GameSession s)
         {
