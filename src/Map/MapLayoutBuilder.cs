@@ -38,7 +38,7 @@ namespace LastLie.Map
 
             // Slab sits below the room floors (top at -0.35) and is 90 m square, wider than every
             // room, so it is a catch-all surface under the whole map; its collider is kept.
-            var ground = Box(_root, "Ground", new Vector3(0, -0.45f, 0), new Vector3(90, 0.2f, 90), _m.Ground, true);
+            Box(_root, "Ground", new Vector3(0, -0.45f, 0), new Vector3(90, 0.2f, 90), _m.Ground, true);
 
             // north = +Z, east = +X
             Transform hall = Room("Main Hall", -7, 7, -7, 7, _m.FloorHall,

@@ -41,7 +41,7 @@ namespace LastLie.UI.Screens
             UIFactory.Layout(_sub, preferredH: 90f);
 
             var cols = UIFactory.Row(col, 440f, 24f);
-            ((HorizontalLayoutGroup)cols.GetComponent<HorizontalLayoutGroup>()).childForceExpandHeight = true;
+            cols.GetComponent<HorizontalLayoutGroup>().childForceExpandHeight = true;
 
             var votesCard = UIFactory.Panel(cols, "Votes", UITheme.PanelGlass);
             UIFactory.Layout(votesCard, 620f, 440f);
